@@ -19,9 +19,6 @@ public sealed record CalendarCell(
     string? TooltipDuration,
     string? TooltipWhen);
 
-/// <summary>This month's total and the per-server breakdown.</summary>
-public sealed record MonthSummary(long ThisMonthSec, string? TopServers);
-
 /// <summary>Presentation-only rollups over the session list.</summary>
 public static class SessionActivitySummary
 {

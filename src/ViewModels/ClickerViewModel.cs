@@ -11,10 +11,6 @@ namespace Launcher.App.ViewModels;
 /// <summary>One earned badge: its name, icon and tier colour.</summary>
 public sealed record EarnedBadgeItem(string Name, string Icon, string TierColor);
 
-/// <summary>One row of the leaderboard roster. The head is loaded
-/// separately — see <see cref="RosterHeadViewModel"/>.</summary>
-public sealed record RosterEntry(string Username, bool IsFriend);
-
 /// <summary>
 /// A leaderboard row's Minecraft head. Lives as its own tiny VM so the head
 /// load runs per row, on demand, rather than for every row at once.

@@ -1,11 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Launcher.App.Services;
-using Wpf.Ui.Appearance;
 
 namespace Launcher.App.ViewModels;
-
-public sealed record NewsRowViewModel(string WhenText, string Title, string Body);
 
 public sealed partial class RankingsPageViewModel : ObservableObject
 {

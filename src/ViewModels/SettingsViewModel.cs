@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using Launcher.App.Services;
 using Launcher.Core.Config;
 using Launcher.Core.Localization;
-using Wpf.Ui.Appearance;
 
 namespace Launcher.App.ViewModels;
 
