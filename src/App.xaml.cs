@@ -1,10 +1,21 @@
+using System.Globalization;
 using System.Windows;
+using Launcher.App.Security;
+using Launcher.App.Services;
+using Launcher.App.ViewModels;
+using Launcher.Core.Accounts;
+using Launcher.Core.Config;
+using Launcher.Core.Localization;
+using Launcher.Core.Security;
+using Microsoft.Extensions.DependencyInjection;
 using Velopack;
 
 namespace Launcher.App;
 
 public partial class App : Application
 {
+    private ServiceProvider? _services;
+
     [STAThread]
     public static void Main(string[] args)
     {
@@ -13,5 +24,64 @@ public partial class App : Application
         var app = new App();
         app.InitializeComponent();
         app.Run();
+    }
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        // Closing a dialog shown before the main window must not end the program.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+
+        var settings = LauncherSettings.Load();
+        _services = ConfigureServices(settings).BuildServiceProvider();
+
+        // Before any view model is built: they read their texts in their constructors.
+        var loc = _services.GetRequiredService<ILocalizationService>();
+        if (!string.IsNullOrEmpty(settings.Language))
+        {
+            loc.SetCulture(CultureInfo.GetCultureInfo(settings.Language));
+        }
+
+        LocTable.Instance.Attach(loc);
+    }
+
+    private static ServiceCollection ConfigureServices(LauncherSettings settings)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging();
+
+        // Foundation
+        services.AddSingleton(settings);
+        services.AddSingleton<ILocalizationService, LocalizationService>();
+        services.AddSingleton<IAccountStore>(_ => new AccountStore());
+        services.AddSingleton<ITokenStore, WindowsTokenStore>();
+        services.AddSingleton<IAnthropicKeyStore, WindowsAnthropicKeyStore>();
+        services.AddSingleton<INavigationService, NavigationService>();
+
+        // Backend client and its services
+
+        // Instances and the game launch
+
+        // Library screens
+
+        // Mods
+
+        // Sign-in
+
+        // Account profile
+
+        // Social
+
+        // Server hub
+
+        // AI quick setup
+
+        // Worlds
+
+        // Shell, settings, updates, crash report, onboarding
+        services.AddSingleton<AmbientSceneService>();
+        services.AddTransient<TextPromptViewModel>();
+
+        return services;
     }
 }

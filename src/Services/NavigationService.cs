@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -5,7 +6,7 @@ namespace Launcher.App.Services;
 
 /// <summary>ViewModel-first navigation without frames: callers request a VM which is constructed
 /// via DI.</summary>
-public interface INavigationService
+public interface INavigationService : INotifyPropertyChanged
 {
     ObservableObject? CurrentViewModel { get; }
 
