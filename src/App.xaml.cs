@@ -3,8 +3,10 @@ using System.Windows;
 using Launcher.App.Security;
 using Launcher.App.Services;
 using Launcher.App.ViewModels;
+using Launcher.App.Views;
 using Launcher.Core.Accounts;
 using Launcher.Core.Config;
+using Launcher.Core.Diagnostics;
 using Launcher.Core.Localization;
 using Launcher.Core.Security;
 using Microsoft.Extensions.DependencyInjection;
@@ -26,11 +28,15 @@ public partial class App : Application
         app.Run();
     }
 
-    protected override void OnStartup(StartupEventArgs e)
+    protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         // Closing a dialog shown before the main window must not end the program.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        DispatcherUnhandledException += (_, args) => CrashLog.Write(args.Exception, "UI thread");
+        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
+            CrashLog.Write(args.ExceptionObject as Exception ?? new Exception(args.ExceptionObject?.ToString()), "AppDomain");
+        TaskScheduler.UnobservedTaskException += (_, args) => CrashLog.Write(args.Exception, "Unobserved task");
 
         var settings = LauncherSettings.Load();
         _services = ConfigureServices(settings).BuildServiceProvider();
@@ -43,6 +49,35 @@ public partial class App : Application
         }
 
         LocTable.Instance.Attach(loc);
+
+        await _services.GetRequiredService<CrashReportService>().OfferIfCrashedAsync();
+
+        _ = _services.GetRequiredService<IUpdateService>().CheckAsync();
+        CheckMinimumVersionAsync().SafeFireAndForget(nameof(CheckMinimumVersionAsync));
+        _services.GetRequiredService<IFunnelTelemetry>().Track(FunnelStep.AppStarted);
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        if (_services is not null)
+        {
+            _services.GetRequiredService<IUpdateService>().ArmApplyOnExit();
+            // RealtimeSocketService is only IAsyncDisposable, so the container is disposed asynchronously.
+            _services.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(5));
+        }
+
+        base.OnExit(e);
+    }
+
+    private async Task CheckMinimumVersionAsync()
+    {
+        var services = _services!;
+        var verdict = await services.GetRequiredService<IMinimumVersionGate>().CheckAsync();
+        if (verdict.Blocked)
+        {
+            await Dispatcher.InvokeAsync(() =>
+                services.GetRequiredService<UpdateBannerViewModel>().EnterBlockedState(verdict.Minimum, verdict.Message));
+        }
     }
 
     private static ServiceCollection ConfigureServices(LauncherSettings settings)
@@ -79,8 +114,16 @@ public partial class App : Application
         // Worlds
 
         // Shell, settings, updates, crash report, onboarding
+        services.AddSingleton<IUpdateService>(_ => new UpdateService(UpdateService.DefaultFeedUrl));
+        services.AddSingleton<IMinimumVersionGate>(sp =>
+            new MinimumVersionGate(sp.GetRequiredService<IUpdateService>(), null, UpdateService.DefaultFeedUrl));
+        services.AddSingleton<UpdateBannerViewModel>();
+        services.AddSingleton<ICrashConsentPrompt, CrashConsentPrompt>();
+        services.AddSingleton<CrashReportService>();
+        services.AddSingleton<IFunnelTelemetry, FunnelTelemetryService>();
         services.AddSingleton<AmbientSceneService>();
         services.AddTransient<TextPromptViewModel>();
+        services.AddTransient<TextPromptDialog>();
 
         return services;
     }

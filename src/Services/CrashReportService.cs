@@ -72,7 +72,7 @@ public sealed class CrashReportService
 
             // The prompt shows the raw log path, but only the sanitized text is uploaded.
             var choice = _prompt.Ask(_crashLogPath);
-            if (choice != CrashConsentResult.Submit) return;
+            if (choice != CrashConsentChoice.Send) return;
 
             // The user profile folder is read at upload time and handed to the sanitizer together
             // with the log text.

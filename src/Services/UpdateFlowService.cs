@@ -6,15 +6,11 @@ namespace Launcher.App.Services;
 public enum UpdateFlowState
 {
     Idle,
-    Checking,
-    Available,
     Downloading,
-    ApplyingUpdate,
-    UpToDate,
-    Error,
+    Ready,
 }
 
-/// <summary>Payload of the non-modal <see cref="UpdateFlowService.StateChanged"/> event.</summary>
+/// <summary>Payload of the non-modal <see cref="IUpdateService.FlowChanged"/> event.</summary>
 public sealed class UpdateFlowEventArgs : EventArgs
 {
     /// <summary>
