@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Net.Http;
 using System.Windows;
 using Launcher.App.Security;
 using Launcher.App.Services;
@@ -9,6 +10,7 @@ using Launcher.Core.Config;
 using Launcher.Core.Diagnostics;
 using Launcher.Core.Localization;
 using Launcher.Core.Security;
+using Launcher.Core.Worlds;
 using Microsoft.Extensions.DependencyInjection;
 using Velopack;
 
@@ -112,6 +114,12 @@ public partial class App : Application
         // AI quick setup
 
         // Worlds
+        services.AddSingleton<IWorldsClient>(_ => new WorldsClient(new HttpClient()));
+        services.AddSingleton<IWorldsJavaIdentityProofService>(sp =>
+            ActivatorUtilities.CreateInstance<WorldsJavaIdentityProofService>(sp, new HttpClient()));
+        services.AddSingleton<WorldsAccountSession>();
+        services.AddSingleton<WorldsLaunchCoordinator>();
+        services.AddSingleton<WorldsViewModel>();
 
         // Shell, settings, updates, crash report, onboarding
         services.AddSingleton<IUpdateService>(_ => new UpdateService(UpdateService.DefaultFeedUrl));
