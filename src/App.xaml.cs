@@ -1,11 +1,14 @@
 using System.Globalization;
+using System.Net.Http;
 using System.Windows;
 using Launcher.App.Security;
 using Launcher.App.Services;
 using Launcher.App.ViewModels;
 using Launcher.Core.Accounts;
 using Launcher.Core.Config;
+using Launcher.Core.Instances;
 using Launcher.Core.Localization;
+using Launcher.Core.Minecraft;
 using Launcher.Core.Security;
 using Microsoft.Extensions.DependencyInjection;
 using Velopack;
@@ -43,6 +46,9 @@ public partial class App : Application
         }
 
         LocTable.Instance.Attach(loc);
+
+        DefaultInstanceSeeder.SeedAsync(_services.GetRequiredService<IInstanceStore>(), _services.GetRequiredService<IVersionService>())
+            .SafeFireAndForget(nameof(DefaultInstanceSeeder));
     }
 
     private static ServiceCollection ConfigureServices(LauncherSettings settings)
@@ -61,6 +67,17 @@ public partial class App : Application
         // Backend client and its services
 
         // Instances and the game launch
+        services.AddSingleton<IInstanceStore>(_ => new InstanceStore());
+        services.AddSingleton<IVersionService>(_ => new VersionService(new HttpClient()));
+        services.AddSingleton<ILoaderService>(_ => new LoaderService(new HttpClient()));
+        services.AddSingleton<IJavaLocator, WindowsJavaLocator>();
+        services.AddSingleton<IJavaProvisioner>(_ => new JavaProvisioner(new HttpClient()));
+        services.AddSingleton<ISystemSpecsProvider, SystemSpecsProvider>();
+        services.AddSingleton<ICraftClientCdnClient>(_ => new CraftClientCdnClient(new HttpClient()));
+        services.AddSingleton<IGameLauncher>(sp => new GameLauncher(
+            sp.GetRequiredService<IInstanceStore>(), sp.GetRequiredService<IAccountStore>(), sp.GetRequiredService<ITokenStore>(),
+            sp.GetRequiredService<IJavaLocator>(), sp.GetRequiredService<IVersionService>(), sp.GetRequiredService<ILoaderService>(),
+            new HttpClient()));
 
         // Library screens
 

@@ -10,6 +10,9 @@ public static class LauncherPaths
 
     public static string AccountsFile => Path.Combine(DataDir, "accounts.json");
 
+    /// <summary>One folder per instance, holding its <c>instance.json</c>; the folder is its game directory.</summary>
+    public static string InstancesDir => Path.Combine(DataDir, "instances");
+
     /// <summary>Managed Java runtimes, one folder each: <c>JavaDir\&lt;runtime&gt;\bin\java.exe</c>.</summary>
     public static string JavaDir => Path.Combine(DataDir, "java");
 }
