@@ -8,7 +8,9 @@ using Launcher.App.Views;
 using Launcher.Core.Accounts;
 using Launcher.Core.Config;
 using Launcher.Core.Diagnostics;
+using Launcher.Core.Instances;
 using Launcher.Core.Localization;
+using Launcher.Core.Minecraft;
 using Launcher.Core.Security;
 using Launcher.Core.Worlds;
 using Microsoft.Extensions.DependencyInjection;
@@ -51,6 +53,9 @@ public partial class App : Application
         }
 
         LocTable.Instance.Attach(loc);
+
+        DefaultInstanceSeeder.SeedAsync(_services.GetRequiredService<IInstanceStore>(), _services.GetRequiredService<IVersionService>())
+            .SafeFireAndForget(nameof(DefaultInstanceSeeder));
 
         await _services.GetRequiredService<CrashReportService>().OfferIfCrashedAsync();
 
@@ -98,6 +103,17 @@ public partial class App : Application
         // Backend client and its services
 
         // Instances and the game launch
+        services.AddSingleton<IInstanceStore>(_ => new InstanceStore());
+        services.AddSingleton<IVersionService>(_ => new VersionService(new HttpClient()));
+        services.AddSingleton<ILoaderService>(_ => new LoaderService(new HttpClient()));
+        services.AddSingleton<IJavaLocator, WindowsJavaLocator>();
+        services.AddSingleton<IJavaProvisioner>(_ => new JavaProvisioner(new HttpClient()));
+        services.AddSingleton<ISystemSpecsProvider, SystemSpecsProvider>();
+        services.AddSingleton<ICraftClientCdnClient>(_ => new CraftClientCdnClient(new HttpClient()));
+        services.AddSingleton<IGameLauncher>(sp => new GameLauncher(
+            sp.GetRequiredService<IInstanceStore>(), sp.GetRequiredService<IAccountStore>(), sp.GetRequiredService<ITokenStore>(),
+            sp.GetRequiredService<IJavaLocator>(), sp.GetRequiredService<IVersionService>(), sp.GetRequiredService<ILoaderService>(),
+            new HttpClient()));
 
         // Library screens
 
