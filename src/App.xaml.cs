@@ -136,6 +136,9 @@ public partial class App : Application
         services.AddSingleton<WorldsAccountSession>();
         services.AddSingleton<WorldsLaunchCoordinator>();
         services.AddSingleton<WorldsViewModel>();
+        services.AddSingleton<WorldsGameLaunchService>();
+        services.AddSingleton<IWorldsLaunchPreparation>(sp => sp.GetRequiredService<WorldsGameLaunchService>());
+        services.AddSingleton<IWorldsGameStarter>(sp => sp.GetRequiredService<WorldsGameLaunchService>());
 
         // Shell, settings, updates, crash report, onboarding
         services.AddSingleton<IUpdateService>(_ => new UpdateService(UpdateService.DefaultFeedUrl));
