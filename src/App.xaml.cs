@@ -1,11 +1,14 @@
 using System.Globalization;
+using System.Net.Http;
 using System.Windows;
 using Launcher.App.Security;
 using Launcher.App.Services;
 using Launcher.App.ViewModels;
 using Launcher.Core.Accounts;
+using Launcher.Core.Authentication;
 using Launcher.Core.Config;
 using Launcher.Core.Localization;
+using Launcher.Core.Minecraft;
 using Launcher.Core.Security;
 using Microsoft.Extensions.DependencyInjection;
 using Velopack;
@@ -59,6 +62,12 @@ public partial class App : Application
         services.AddSingleton<INavigationService, NavigationService>();
 
         // Backend client and its services
+        services.AddSingleton<IPellaTiaApiClient>(_ => new PellaTiaApiClient(new HttpClient()));
+        services.AddSingleton<PellaTiaSessionService>();
+        services.AddSingleton<IPellaTiaAuthService>(sp => sp.GetRequiredService<PellaTiaSessionService>());
+        services.AddSingleton<IPellaTiaClaimService>(sp => sp.GetRequiredService<PellaTiaSessionService>());
+        services.AddSingleton<IOfflineProfileService>(sp => sp.GetRequiredService<PellaTiaSessionService>());
+        services.AddSingleton<IServerStatusService, ServerStatusService>();
 
         // Instances and the game launch
 
