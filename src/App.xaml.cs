@@ -6,6 +6,7 @@ using Launcher.App.Services;
 using Launcher.App.ViewModels;
 using Launcher.App.Views;
 using Launcher.Core.Accounts;
+using Launcher.Core.Authentication;
 using Launcher.Core.Config;
 using Launcher.Core.Diagnostics;
 using Launcher.Core.Instances;
@@ -101,6 +102,12 @@ public partial class App : Application
         services.AddSingleton<INavigationService, NavigationService>();
 
         // Backend client and its services
+        services.AddSingleton<IPellaTiaApiClient>(_ => new PellaTiaApiClient(new HttpClient()));
+        services.AddSingleton<PellaTiaSessionService>();
+        services.AddSingleton<IPellaTiaAuthService>(sp => sp.GetRequiredService<PellaTiaSessionService>());
+        services.AddSingleton<IPellaTiaClaimService>(sp => sp.GetRequiredService<PellaTiaSessionService>());
+        services.AddSingleton<IOfflineProfileService>(sp => sp.GetRequiredService<PellaTiaSessionService>());
+        services.AddSingleton<IServerStatusService, ServerStatusService>();
 
         // Instances and the game launch
         services.AddSingleton<IInstanceStore>(_ => new InstanceStore());
