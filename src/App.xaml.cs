@@ -116,6 +116,11 @@ public partial class App : Application
             new HttpClient()));
 
         // Library screens
+        services.AddSingleton<InstallationsViewModel>();
+        services.AddSingleton<HomeViewModel>();
+        services.AddSingleton<ISmpQuickJoinService, SmpQuickJoinService>();
+        services.AddTransient<CreateInstanceViewModel>();
+        services.AddTransient<CreateInstanceDialog>();
 
         // Mods
 
