@@ -11,6 +11,8 @@ using Launcher.Core.Diagnostics;
 using Launcher.Core.Instances;
 using Launcher.Core.Localization;
 using Launcher.Core.Minecraft;
+using Launcher.Core.Mods;
+using Launcher.Core.Mods.Modrinth;
 using Launcher.Core.Security;
 using Launcher.Core.Worlds;
 using Microsoft.Extensions.DependencyInjection;
@@ -113,11 +115,16 @@ public partial class App : Application
         services.AddSingleton<IGameLauncher>(sp => new GameLauncher(
             sp.GetRequiredService<IInstanceStore>(), sp.GetRequiredService<IAccountStore>(), sp.GetRequiredService<ITokenStore>(),
             sp.GetRequiredService<IJavaLocator>(), sp.GetRequiredService<IVersionService>(), sp.GetRequiredService<ILoaderService>(),
-            new HttpClient()));
+            sp.GetRequiredService<IModrinthClient>(), new HttpClient()));
 
         // Library screens
 
         // Mods
+        services.AddSingleton<IModManager>(_ => new ModManager());
+        services.AddSingleton<IModrinthClient>(_ => new ModrinthClient(new HttpClient()));
+        services.AddSingleton<IMrpackExporter, MrpackExporter>();
+        services.AddTransient<InstanceModsViewModel>();
+        services.AddTransient<InstanceModsDialog>();
 
         // Sign-in
 

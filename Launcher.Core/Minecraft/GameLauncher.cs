@@ -2,13 +2,13 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Launcher.Core.Accounts;
 using Launcher.Core.Config;
 using Launcher.Core.Instances;
+using Launcher.Core.Mods.Modrinth;
 using Launcher.Core.Security;
 
 namespace Launcher.Core.Minecraft;
@@ -22,7 +22,6 @@ public sealed partial class GameLauncher : IGameLauncher
 {
     public const string AssetsBase = "https://resources.download.minecraft.net/";
     public const string LibrariesBase = "https://libraries.minecraft.net/";
-    public const string ModrinthApi = "https://api.modrinth.com/v2/";
 
     private readonly IInstanceStore _instances;
     private readonly IAccountStore _accounts;
@@ -30,13 +29,14 @@ public sealed partial class GameLauncher : IGameLauncher
     private readonly IJavaLocator _java;
     private readonly IVersionService _versions;
     private readonly ILoaderService _loaders;
+    private readonly IModrinthClient _modrinth;
     private readonly HttpClient _http;
     private readonly string _root;
     private readonly ConcurrentDictionary<string, Game> _running = new();
 
     /// <param name="root">Versions, libraries and assets; defaults to "game" in the data folder.</param>
     public GameLauncher(IInstanceStore instances, IAccountStore accounts, ITokenStore tokens, IJavaLocator java,
-        IVersionService versions, ILoaderService loaders, HttpClient http, string? root = null)
+        IVersionService versions, ILoaderService loaders, IModrinthClient modrinth, HttpClient http, string? root = null)
     {
         _instances = instances;
         _accounts = accounts;
@@ -44,6 +44,7 @@ public sealed partial class GameLauncher : IGameLauncher
         _java = java;
         _versions = versions;
         _loaders = loaders;
+        _modrinth = modrinth;
         _http = http;
         _root = root ?? Path.Combine(LauncherPaths.DataDir, "game");
     }
@@ -323,20 +324,16 @@ public sealed partial class GameLauncher : IGameLauncher
             progress?.Report(new LaunchProgress("installing", mods.Count, (double)i / mods.Count));
             var mod = mods[i];
             var folder = mod.Kind switch { "resourcepack" => "resourcepacks", "shader" => "shaderpacks", _ => "mods" };
-            var filter = $"game_versions={Uri.EscapeDataString($"[\"{instance.Version}\"]")}"
-                + (folder == "mods" && !string.IsNullOrEmpty(instance.Loader) ? $"&loaders={Uri.EscapeDataString($"[\"{instance.Loader}\"]")}" : "");
             var version = mod.VersionId is { } versionId
-                ? await _http.GetFromJsonAsync<JsonObject>($"{ModrinthApi}version/{versionId}", ct)
-                : (await _http.GetFromJsonAsync<JsonArray>($"{ModrinthApi}project/{mod.ProjectId}/version?{filter}", ct))?.FirstOrDefault();
-            var candidates = version?["files"] as JsonArray ?? [];
-            var file = candidates.FirstOrDefault(f => (bool?)f?["primary"] == true) ?? candidates.FirstOrDefault();
-            var fileName = (string?)file?["filename"];
-            if (fileName is null || !PathSafety.IsSafeSegment(fileName))
+                ? await _modrinth.GetVersionAsync(versionId, ct)
+                : (await _modrinth.GetProjectVersionsAsync(mod.ProjectId, instance.Version, folder == "mods" ? instance.Loader : null, ct)).FirstOrDefault();
+            var file = version?.Files.FirstOrDefault(f => f.Primary) ?? version?.Files.FirstOrDefault();
+            if (file is null || !PathSafety.IsSafeSegment(file.Filename))
             {
                 throw new LaunchException("Launch.Error.Mod", [mod.Name ?? mod.ProjectId]);
             }
 
-            await DownloadAsync((string)file!["url"]!, Path.Combine(instance.GameDir, folder, fileName), (string?)file["hashes"]?["sha1"], ct);
+            await DownloadAsync(file.Url, Path.Combine(instance.GameDir, folder, file.Filename), file.Hashes.GetValueOrDefault("sha1"), ct);
         }
     }
 

@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using Launcher.Core.Accounts;
 using Launcher.Core.Instances;
 using Launcher.Core.Minecraft;
+using Launcher.Core.Mods.Modrinth;
 using Launcher.Core.Security;
 
 namespace Launcher.Tests.Instances;
@@ -55,7 +56,7 @@ public sealed class LaunchTests : IDisposable
              "libraries": [{"name": "net.fabricmc:loader:0.1", "url": "https://t/maven/", "sha1": "{{Serve("https://t/maven/net/fabricmc/loader/0.1/loader-0.1.jar", "fabric")}}"}],
              "arguments": {"game": [], "jvm": ["-DFabric=1"]} }
             """);
-        Serve($"{GameLauncher.ModrinthApi}version/v1", $$"""
+        Serve($"{ModrinthClient.BaseAddress}version/v1", $$"""
             {"files": [{"url": "https://t/mod.jar", "filename": "mod.jar", "primary": true, "hashes": {"sha1": "{{Serve("https://t/mod.jar", "mod")}}"} }]}
             """);
     }
@@ -205,7 +206,7 @@ public sealed class LaunchTests : IDisposable
         var tokens = new Tokens();
         tokens.SetMinecraftAccessToken("acc", "mc-token");
         var http = new HttpClient(_http);
-        return new GameLauncher(_store, accounts, tokens, new Java(java), new VersionService(http), new LoaderService(http), http, _dir.File("game"));
+        return new GameLauncher(_store, accounts, tokens, new Java(java), new VersionService(http), new LoaderService(http), new ModrinthClient(http), http, _dir.File("game"));
     }
 
     private string Serve(string url, string body) => Serve(url, Encoding.UTF8.GetBytes(body));
