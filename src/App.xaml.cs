@@ -11,6 +11,7 @@ using Launcher.Core.Config;
 using Launcher.Core.Diagnostics;
 using Launcher.Core.Instances;
 using Launcher.Core.Localization;
+using Launcher.Core.Migration;
 using Launcher.Core.Minecraft;
 using Launcher.Core.Mods;
 using Launcher.Core.Mods.Modrinth;
@@ -59,6 +60,13 @@ public partial class App : Application
 
         DefaultInstanceSeeder.SeedAsync(_services.GetRequiredService<IInstanceStore>(), _services.GetRequiredService<IVersionService>())
             .SafeFireAndForget(nameof(DefaultInstanceSeeder));
+
+        // The background services start their work in their constructors; Discord's presence follows
+        // the navigation from here on.
+        _services.GetRequiredService<RealtimeSocketService>();
+        _services.GetRequiredService<DmInboxService>();
+        _services.GetRequiredService<PartyService>();
+        _services.GetRequiredService<DiscordPresenceService>().Start();
 
         await _services.GetRequiredService<CrashReportService>().OfferIfCrashedAsync();
 
@@ -110,6 +118,7 @@ public partial class App : Application
         services.AddSingleton<IPellaTiaClaimService>(sp => sp.GetRequiredService<PellaTiaSessionService>());
         services.AddSingleton<IOfflineProfileService>(sp => sp.GetRequiredService<PellaTiaSessionService>());
         services.AddSingleton<IServerStatusService, ServerStatusService>();
+        services.AddSingleton<IPlayerSkinResolver, PlayerSkinResolver>();
 
         // Instances and the game launch
         services.AddSingleton<IInstanceStore>(_ => new InstanceStore());
@@ -143,6 +152,10 @@ public partial class App : Application
         // Account profile
 
         // Social
+        services.AddSingleton<RealtimeSocketService>();
+        services.AddSingleton<DmInboxService>();
+        services.AddSingleton<PartyService>();
+        services.AddSingleton<DiscordPresenceService>();
 
         // Server hub
 
@@ -170,6 +183,9 @@ public partial class App : Application
         services.AddSingleton<AmbientSceneService>();
         services.AddTransient<TextPromptViewModel>();
         services.AddTransient<TextPromptDialog>();
+        services.AddSingleton(_ => new TauriImporter());
+        services.AddSingleton<MigrationService>();
+        services.AddSingleton<SettingsViewModel>();
 
         return services;
     }
