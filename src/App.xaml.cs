@@ -70,6 +70,11 @@ public partial class App : Application
 
         await _services.GetRequiredService<CrashReportService>().OfferIfCrashedAsync();
 
+        if (_services.GetRequiredService<IAccountStore>().GetAll().Count == 0)
+        {
+            _services.GetRequiredService<OnboardingWindow>().ShowDialog();
+        }
+
         _ = _services.GetRequiredService<IUpdateService>().CheckAsync();
         CheckMinimumVersionAsync().SafeFireAndForget(nameof(CheckMinimumVersionAsync));
         _services.GetRequiredService<IFunnelTelemetry>().Track(FunnelStep.AppStarted);
@@ -186,6 +191,8 @@ public partial class App : Application
         services.AddSingleton(_ => new TauriImporter());
         services.AddSingleton<MigrationService>();
         services.AddSingleton<SettingsViewModel>();
+        services.AddTransient<OnboardingViewModel>();
+        services.AddTransient<OnboardingWindow>();
 
         return services;
     }
