@@ -131,7 +131,7 @@ public partial class App : Application
         services.AddSingleton<IGameLauncher>(sp => new GameLauncher(
             sp.GetRequiredService<IInstanceStore>(), sp.GetRequiredService<IAccountStore>(), sp.GetRequiredService<ITokenStore>(),
             sp.GetRequiredService<IJavaLocator>(), sp.GetRequiredService<IVersionService>(), sp.GetRequiredService<ILoaderService>(),
-            sp.GetRequiredService<IModrinthClient>(), new HttpClient()));
+            sp.GetRequiredService<IModrinthClient>(), new HttpClient(), microsoftAuth: sp.GetRequiredService<IMicrosoftAuthService>()));
 
         // Library screens
         services.AddSingleton<InstallationsViewModel>();
@@ -148,6 +148,13 @@ public partial class App : Application
         services.AddTransient<InstanceModsDialog>();
 
         // Sign-in
+        services.AddSingleton<IDialogService, DialogService>();
+        services.AddSingleton<IMicrosoftAuthService>(sp => ActivatorUtilities.CreateInstance<MicrosoftAuthService>(sp, new HttpClient()));
+        services.AddSingleton<IBrokerAuthService, BrokerAuthService>();
+        services.AddTransient<MicrosoftLoginViewModel>();
+        services.AddTransient<OfflineLoginViewModel>();
+        services.AddTransient<MicrosoftLoginDialog>();
+        services.AddTransient<OfflineLoginDialog>();
 
         // Account profile
 

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Launcher.Core.Accounts;
+using Launcher.Core.Authentication;
 using Launcher.Core.Config;
 using Launcher.Core.Instances;
 using Launcher.Core.Mods.Modrinth;
@@ -32,11 +33,15 @@ public sealed partial class GameLauncher : IGameLauncher
     private readonly IModrinthClient _modrinth;
     private readonly HttpClient _http;
     private readonly string _root;
+    private readonly IMicrosoftAuthService? _microsoftAuth;
     private readonly ConcurrentDictionary<string, Game> _running = new();
 
     /// <param name="root">Versions, libraries and assets; defaults to "game" in the data folder.</param>
+    /// <param name="microsoftAuth">Renews a Microsoft account's Minecraft token before the launch; without it the
+    /// stored token is used as it is.</param>
     public GameLauncher(IInstanceStore instances, IAccountStore accounts, ITokenStore tokens, IJavaLocator java,
-        IVersionService versions, ILoaderService loaders, IModrinthClient modrinth, HttpClient http, string? root = null)
+        IVersionService versions, ILoaderService loaders, IModrinthClient modrinth, HttpClient http, string? root = null,
+        IMicrosoftAuthService? microsoftAuth = null)
     {
         _instances = instances;
         _accounts = accounts;
@@ -47,6 +52,7 @@ public sealed partial class GameLauncher : IGameLauncher
         _modrinth = modrinth;
         _http = http;
         _root = root ?? Path.Combine(LauncherPaths.DataDir, "game");
+        _microsoftAuth = microsoftAuth;
     }
 
     public event EventHandler<GameStartedEventArgs>? Started;
@@ -94,7 +100,9 @@ public sealed partial class GameLauncher : IGameLauncher
         var account = (accountId is null ? _accounts.GetDefault() : _accounts.GetById(accountId))
             ?? throw new LaunchException("Launch.Error.NoAccount", []);
         var microsoft = account.AccountType == AccountType.Microsoft;
-        var token = microsoft ? _tokens.GetMinecraftAccessToken(account.Id) ?? throw new LaunchException("Launch.Error.SignIn", []) : "0";
+        var token = !microsoft ? "0"
+            : (_microsoftAuth is null ? _tokens.GetMinecraftAccessToken(account.Id) : await _microsoftAuth.GetMinecraftAccessTokenAsync(account.Id, ct))
+              ?? throw new LaunchException("Launch.Error.SignIn", []);
         Directory.CreateDirectory(instance.GameDir);
 
         progress?.Report(new LaunchProgress("client", 0, 0));
