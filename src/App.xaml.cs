@@ -63,6 +63,7 @@ public partial class App : Application
 
         // The background services start their work in their constructors; Discord's presence follows
         // the navigation from here on.
+        _services.GetRequiredService<PresenceHeartbeatService>();
         _services.GetRequiredService<RealtimeSocketService>();
         _services.GetRequiredService<DmInboxService>();
         _services.GetRequiredService<PartyService>();
@@ -80,6 +81,8 @@ public partial class App : Application
         if (_services is not null)
         {
             _services.GetRequiredService<IUpdateService>().ArmApplyOnExit();
+            // The "offline" beat runs off the UI thread; it caps itself at 3 s.
+            Task.Run(_services.GetRequiredService<PresenceHeartbeatService>().PushOfflineAsync).Wait(TimeSpan.FromSeconds(3));
             // RealtimeSocketService is only IAsyncDisposable, so the container is disposed asynchronously.
             _services.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(5));
         }
@@ -156,6 +159,12 @@ public partial class App : Application
         services.AddSingleton<DmInboxService>();
         services.AddSingleton<PartyService>();
         services.AddSingleton<DiscordPresenceService>();
+        services.AddSingleton<PresenceHeartbeatService>();
+        services.AddSingleton<IOwnPresence>(sp => sp.GetRequiredService<PresenceHeartbeatService>());
+        services.AddSingleton<PartyViewModel>();
+        services.AddSingleton<ConversationViewModel>();
+        services.AddSingleton<PlayerProfileViewModel>();
+        services.AddSingleton<FriendsViewModel>();
 
         // Server hub
 

@@ -1,6 +1,6 @@
 namespace Launcher.App.ViewModels;
 
 /// <summary>
-/// A row in a direct message thread; <see cref="Mine"/> marks the user's own message.
+/// A row in a direct message thread; <see cref="IsOwn"/> marks the user's own message.
 /// </summary>
-public sealed record DmMessageItem(string Id, bool Mine, string Text, string TimeText);
+public sealed record DmMessageItem(string? Id, bool IsOwn, string Text, string Time);
