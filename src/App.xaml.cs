@@ -158,6 +158,18 @@ public partial class App : Application
         services.AddSingleton<DiscordPresenceService>();
 
         // Server hub
+        services.AddSingleton<IPlayerStatsService, PlayerStatsService>();
+        services.AddSingleton<ServerNewsViewModel>();
+        services.AddSingleton<ServerLeaderboardViewModel>();
+        services.AddSingleton<ServerQuestsViewModel>();
+        services.AddSingleton<ShopViewModel>();
+        services.AddSingleton<PellaTiaViewModel>();
+        services.AddSingleton<RankingsPageViewModel>();
+        services.AddSingleton<ShopPageViewModel>();
+        services.AddSingleton<StatsPageViewModel>();
+        services.AddSingleton<QuestsPageViewModel>();
+        services.AddTransient<BuyPearlsViewModel>();
+        services.AddTransient<BuyPearlsDialog>();
 
         // AI quick setup
 

@@ -58,3 +58,19 @@ public sealed partial class StatsPageViewModel : ObservableObject
     [RelayCommand]
     private void Back() => _navigation.NavigateTo<PellaTiaViewModel>();
 }
+
+public sealed partial class QuestsPageViewModel : ObservableObject
+{
+    private readonly INavigationService _navigation;
+
+    public ServerQuestsViewModel Quests { get; }
+
+    public QuestsPageViewModel(ServerQuestsViewModel quests, INavigationService navigation)
+    {
+        Quests = quests;
+        _navigation = navigation;
+    }
+
+    [RelayCommand]
+    private void Back() => _navigation.NavigateTo<PellaTiaViewModel>();
+}
