@@ -160,6 +160,11 @@ public partial class App : Application
         // Server hub
 
         // AI quick setup
+        services.AddSingleton<Launcher.Core.Ai.IAiChatService>(sp =>
+            ActivatorUtilities.CreateInstance<Launcher.Core.Ai.AiChatService>(sp, new HttpClient()));
+        services.AddSingleton<IModpackReviewPrompt, ModpackReviewPrompt>();
+        services.AddSingleton<GamePreferencesFormViewModel>();
+        services.AddSingleton<QuickSetupViewModel>();
 
         // Worlds
         services.AddSingleton<IWorldsClient>(_ => new WorldsClient(new HttpClient()));

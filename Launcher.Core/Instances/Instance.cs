@@ -110,4 +110,7 @@ public sealed record InstanceUpdate
     public string? JoinServer { get; init; }
 
     public DateTimeOffset? LastPlayed { get; init; }
+
+    /// <summary>Maximum heap in MB.</summary>
+    public int? MemoryMax { get; init; }
 }

@@ -67,6 +67,7 @@ public sealed class InstanceStore : IInstanceStore
             JavaPath = update.ClearJavaPath ? null : update.JavaPath ?? i.JavaPath,
             JoinServer = update.JoinServer ?? i.JoinServer,
             LastPlayed = update.LastPlayed ?? i.LastPlayed,
+            MemoryMax = update.MemoryMax ?? i.MemoryMax,
         });
 
     public Task SetPendingInstallAsync(string id, PendingInstall? pending) =>

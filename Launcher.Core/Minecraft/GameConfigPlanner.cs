@@ -54,7 +54,7 @@ public static class GameConfigPlanner
     {
         var plan = ComposeForExistingInstance(proposal) ?? new GameConfigPlan();
         plan.SkipFirstRunScreens = true;
-        plan.Language = preferences.GameLanguage ?? Locale(language) ?? plan.Language;
+        plan.Language = preferences.GameLanguage ?? MinecraftLocales.FromLauncherCulture(language);
         if (preferences.Music != MusicPreference.Unmodified)
         {
             plan.MusicVolume = preferences.Music == MusicPreference.Off ? 0 : 1;
@@ -157,12 +157,4 @@ public static class GameConfigPlanner
             File.WriteAllText(Path.Combine(gameDir, "config", "iris.properties"), "enableShaders=true\n");
         }
     }
-
-    /// <summary>The Minecraft locale for a launcher language: "en" is "en_us", "pl" is "pl_pl".</summary>
-    private static string? Locale(string? language) => language switch
-    {
-        null or "" => null,
-        "en" => "en_us",
-        _ => $"{language}_{language}".ToLowerInvariant(),
-    };
 }

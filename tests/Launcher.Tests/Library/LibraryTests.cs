@@ -115,7 +115,7 @@ public class LibraryTests
     private (SmpQuickJoinService Join, NavigationService Nav) QuickJoin(Fakes f)
     {
         var library = new InstallationsViewModel(f, f, _loc, f, f, f);
-        var nav = new NavigationService(new ServiceCollection().AddSingleton(new HomeViewModel(library)).BuildServiceProvider());
+        var nav = new NavigationService(new ServiceCollection().AddSingleton(new HomeViewModel(library, null!)).BuildServiceProvider());
         return (new SmpQuickJoinService(f, f, f, f, new LauncherSettings(), nav, _loc, f, library), nav);
     }
 
