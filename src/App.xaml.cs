@@ -168,6 +168,7 @@ public partial class App : Application
 
         // Social
         services.AddSingleton<RealtimeSocketService>();
+        services.AddSingleton(_ => new XboxSocialClient(new HttpClient()));
         services.AddSingleton<DmInboxService>();
         services.AddSingleton<PartyService>();
         services.AddSingleton<DiscordPresenceService>();

@@ -38,6 +38,15 @@ public interface IPellaTiaApiClient
     // Friends, profiles, presence
     Task<FriendsResp?> GetFriendsAsync(string jwt);
 
+    /// <summary>The Xbox suggestions and incoming Xbox friend requests of the player the Xbox auth header
+    /// ("XBL3.0 x=uhs;token") signs in.</summary>
+    Task<XboxSuggestionsResp?> GetXboxSuggestionsAsync(string jwt, string xboxAuthHeader);
+
+    Task SendFriendRequestAsync(string jwt, string uuid);
+
+    /// <summary>Accepts the friend request the player <paramref name="uuid"/> sent.</summary>
+    Task AcceptFriendRequestAsync(string jwt, string uuid);
+
     Task<PlayerProfileResponse?> GetPlayerProfileAsync(string jwt, string uuid, int? limit = null);
 
     Task PostPresenceStatusAsync(

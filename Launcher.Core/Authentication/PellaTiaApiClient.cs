@@ -62,6 +62,14 @@ public sealed class PellaTiaApiClient : IPellaTiaApiClient
 
     public Task<FriendsResp?> GetFriendsAsync(string jwt) => GetAsync<FriendsResp>("api/friends", jwt);
 
+    public Task<XboxSuggestionsResp?> GetXboxSuggestionsAsync(string jwt, string xboxAuthHeader) =>
+        PostAsync<XboxSuggestionsResp>("api/friends/xbox-suggestions", jwt, new { authHeader = xboxAuthHeader });
+
+    public Task SendFriendRequestAsync(string jwt, string uuid) => PostAsync("api/friends/requests", jwt, new { uuid });
+
+    public Task AcceptFriendRequestAsync(string jwt, string uuid) =>
+        PostAsync($"api/friends/requests/{Esc(uuid)}/accept", jwt, null);
+
     public Task<PlayerProfileResponse?> GetPlayerProfileAsync(string jwt, string uuid, int? limit = null) =>
         GetAsync<PlayerProfileResponse>($"api/players/{Esc(uuid)}/profile" + (limit is null ? "" : $"?limit={limit}"), jwt);
 

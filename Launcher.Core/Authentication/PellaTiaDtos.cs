@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Launcher.Core.Authentication;
 
 // The backend's answers and the socket's payloads, read through LauncherJson.Wire (camelCase).
@@ -57,6 +59,15 @@ public sealed record FriendEntry(
     string? Status, FriendGameInfo? GameInfo, long? LastOnlineAt);
 
 public sealed record FriendsResp(IReadOnlyList<FriendEntry>? Friends);
+
+/// <summary>Players found through the signed-in player's Xbox identity and the Xbox friend requests waiting
+/// for them.</summary>
+public sealed record XboxSuggestionsResp(IReadOnlyList<XboxSuggestion>? Suggestions, IReadOnlyList<XboxIncomingRequest>? Incoming);
+
+/// <summary>A suggested player; <see cref="Relationship"/> "none", "pending_out", "pending_in" or "friends".</summary>
+public sealed record XboxSuggestion(string Xuid, string Uuid, string Username, string? Gamertag, bool IsPremium, string Relationship);
+
+public sealed record XboxIncomingRequest(string Xuid, [property: JsonPropertyName("display_name")] string? DisplayName);
 
 /// <summary>What a player is playing; <see cref="Launcher"/> "craft-client", "legacy" or another id.</summary>
 public sealed record FriendGameInfo(string? Server, string? ServerName, string? ServerAddress, string? Launcher);

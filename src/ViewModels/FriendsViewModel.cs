@@ -23,6 +23,8 @@ public sealed partial class FriendsViewModel : ObservableObject
     private readonly ILocalizationService _loc;
     private readonly INavigationService _navigation;
     private readonly DmInboxService _inbox;
+    private readonly IMicrosoftAuthService _microsoft;
+    private readonly XboxSocialClient _xboxSocial;
 
     /// <summary>Last known presence per friend UUID; the texts are rebuilt from it when the language changes.</summary>
     private readonly Dictionary<string, FriendStatusUpdate> _presence = new(StringComparer.OrdinalIgnoreCase);
@@ -32,6 +34,14 @@ public sealed partial class FriendsViewModel : ObservableObject
 
     private int _refreshGeneration;
 
+    /// <summary>The account the Xbox rows were loaded for; null loads them on the next call.</summary>
+    private string? _xboxLoadedFor;
+
+    /// <summary>The Xbox identity of the signed-in player, null without one.</summary>
+    private XboxSocialContext? _xbox;
+
+    private int _xboxGeneration;
+
     public FriendsViewModel(
         IPellaTiaApiClient api,
         IAccountStore accounts,
@@ -40,7 +50,9 @@ public sealed partial class FriendsViewModel : ObservableObject
         INavigationService navigation,
         RealtimeSocketService socket,
         DmInboxService inbox,
-        PartyViewModel party)
+        PartyViewModel party,
+        IMicrosoftAuthService microsoft,
+        XboxSocialClient xboxSocial)
     {
         _api = api;
         _accounts = accounts;
@@ -49,12 +61,22 @@ public sealed partial class FriendsViewModel : ObservableObject
         _navigation = navigation;
         _inbox = inbox;
         Party = party;
+        _microsoft = microsoft;
+        _xboxSocial = xboxSocial;
 
         // The socket and the stores raise on their own threads; rows are touched on the UI thread only.
         socket.FriendStatusChanged += (_, update) => RunOnUi(() => ApplyStatus(update));
-        socket.FriendRequestReceived += (_, _) => RunOnUi(Relist);
+        socket.FriendRequestReceived += (_, _) => RunOnUi(() =>
+        {
+            Relist();
+            LoadXbox(again: true);
+        });
         _inbox.Changed += (_, _) => RunOnUi(ApplyUnread);
-        _accounts.Changed += (_, _) => RunOnUi(Relist);
+        _accounts.Changed += (_, _) => RunOnUi(() =>
+        {
+            Relist();
+            LoadXbox();
+        });
         _loc.CultureChanged += (_, _) => RunOnUi(ApplyAllPresence);
         Relist();
     }
@@ -64,6 +86,12 @@ public sealed partial class FriendsViewModel : ObservableObject
 
     /// <summary>The party card.</summary>
     public PartyViewModel Party { get; }
+
+    /// <summary>The Xbox "add player" suggestions.</summary>
+    public ObservableCollection<XboxSuggestionViewModel> XboxSuggestions { get; } = [];
+
+    /// <summary>The Xbox friend requests waiting for the signed-in player.</summary>
+    public ObservableCollection<XboxIncomingRequestViewModel> XboxIncoming { get; } = [];
 
     /// <summary>Unread direct messages over all threads.</summary>
     [ObservableProperty]
@@ -97,6 +125,7 @@ public sealed partial class FriendsViewModel : ObservableObject
                 Xuid = f.Xuid,
                 IsPremium = f.IsPremium,
                 IsCracked = f.IsCracked,
+                CanAddOnXbox = f.Xuid is not null && _xbox is not null,
             });
             // A friend without a status counts as offline.
             _presence[f.Uuid] = new FriendStatusUpdate(f.Uuid, f.Username, f.Status ?? "offline", f.GameInfo, f.LastOnlineAt);
@@ -107,11 +136,79 @@ public sealed partial class FriendsViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The Xbox "add player" suggestions. Called on every <c>Loaded</c> of the page. They need the
-    /// Xbox social context of the signed-in Microsoft account and a backend member for the Xbox
-    /// search; neither is there yet, so nothing is listed.
+    /// The Xbox "add player" suggestions and incoming Xbox friend requests of the default account,
+    /// through the Xbox identity of its (linked) Microsoft account. Called on every <c>Loaded</c> of
+    /// the page: loads once per signed-in account, again after a failure or a new friend request.
     /// </summary>
-    public Task EnsureXboxSuggestionsLoadedAsync() => Task.CompletedTask;
+    public async Task EnsureXboxSuggestionsLoadedAsync()
+    {
+        Account? account = _accounts.GetDefault();
+        if (account?.Id == _xboxLoadedFor) return;
+        int generation = ++_xboxGeneration;
+        _xboxLoadedFor = account?.Id;
+        XboxSuggestions.Clear();
+        XboxIncoming.Clear();
+        SetXbox(null);
+        if (account is null || Jwt() is not { } jwt) return;
+        try
+        {
+            XboxSocialContext? xbox = await _microsoft.GetXboxSocialContextAsync(account.LinkedMicrosoftAccountId ?? account.Id);
+            XboxSuggestionsResp? resp = xbox is null ? null : await _api.GetXboxSuggestionsAsync(jwt, xbox.AuthHeader);
+            if (generation != _xboxGeneration || resp is null) return;
+            foreach (XboxSuggestion s in resp.Suggestions ?? [])
+            {
+                XboxSuggestions.Add(new XboxSuggestionViewModel(s.Xuid, s.Uuid, s.Username, s.Gamertag, s.IsPremium,
+                    s.Relationship, _loc["Friends.Xbox.PendingOut"], _loc["Friends.Xbox.Friends"]));
+            }
+
+            foreach (XboxIncomingRequest r in resp.Incoming ?? [])
+            {
+                XboxIncoming.Add(new XboxIncomingRequestViewModel(r.Xuid, r.DisplayName));
+            }
+
+            SetXbox(xbox);
+        }
+        catch when (generation == _xboxGeneration)
+        {
+            _xboxLoadedFor = null;
+            throw;
+        }
+    }
+
+    /// <summary>Sends a friend request to a suggestion, or accepts the one it sent.</summary>
+    [RelayCommand(FlowExceptionsToTaskScheduler = true)]
+    private async Task XboxSuggestionActAsync(XboxSuggestionViewModel? row)
+    {
+        if (row is not { CanAct: true } || Jwt() is not { } jwt) return;
+        if (row.IsPendingIn)
+        {
+            await _api.AcceptFriendRequestAsync(jwt, row.Uuid);
+            row.MarkDone(_loc["Friends.Xbox.Friends"]);
+            Relist();
+        }
+        else
+        {
+            await _api.SendFriendRequestAsync(jwt, row.Uuid);
+            row.MarkDone(_loc["Friends.Xbox.PendingOut"]);
+        }
+    }
+
+    /// <summary>Accepts an Xbox friend request by adding its sender on Xbox.</summary>
+    [RelayCommand(FlowExceptionsToTaskScheduler = true)]
+    private async Task AcceptXboxRequestAsync(XboxIncomingRequestViewModel? request)
+    {
+        if (request is null || _xbox is null) return;
+        await _xboxSocial.AddFriendAsync(_xbox.AuthHeader, request.Xuid);
+        XboxIncoming.Remove(request);
+    }
+
+    [RelayCommand(FlowExceptionsToTaskScheduler = true)]
+    private async Task AddOnXboxAsync(FriendPersonViewModel? friend)
+    {
+        if (friend?.Xuid is null || _xbox is null) return;
+        await _xboxSocial.AddFriendAsync(_xbox.AuthHeader, friend.Xuid);
+        friend.CanAddOnXbox = false;
+    }
 
     [RelayCommand]
     private void OpenChat(FriendPersonViewModel? friend)
@@ -128,6 +225,27 @@ public sealed partial class FriendsViewModel : ObservableObject
     }
 
     private void Relist() => RefreshAsync().SafeFireAndForget(nameof(RefreshAsync));
+
+    /// <summary>Keeps the Xbox rows of a page that has loaded them current: for another default account, or
+    /// <paramref name="again"/> for the same one.</summary>
+    private void LoadXbox(bool again = false)
+    {
+        if (_xboxLoadedFor is null) return;
+        if (again) _xboxLoadedFor = null;
+        EnsureXboxSuggestionsLoadedAsync().SafeFireAndForget(nameof(EnsureXboxSuggestionsLoadedAsync));
+    }
+
+    private string? Jwt() => _accounts.GetDefault()?.PellaTiaAccountId is { } id ? _tokens.GetPellaTiaToken(id) : null;
+
+    /// <summary>Keeps the Xbox identity; friends with a known Xbox user id can be added on Xbox while there is one.</summary>
+    private void SetXbox(XboxSocialContext? xbox)
+    {
+        _xbox = xbox;
+        foreach (FriendPersonViewModel row in People)
+        {
+            row.CanAddOnXbox = row.Xuid is not null && xbox is not null;
+        }
+    }
 
     /// <summary>A friend's status pushed over the socket; updates only that friend's row.</summary>
     private void ApplyStatus(FriendStatusUpdate update)
