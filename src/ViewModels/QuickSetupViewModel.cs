@@ -109,6 +109,8 @@ public sealed partial class QuickSetupViewModel : ObservableObject
         RefreshConfigured();
         _ = LoadInstancesAsync();
         _initialized = true;
+        // A session that existed before this view model was built starts the primed build here.
+        TryAutoStartFirstBuild();
     }
 
     public ObservableCollection<ChatMessageViewModel> Messages { get; } = new();
