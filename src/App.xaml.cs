@@ -13,6 +13,7 @@ using Launcher.Core.Instances;
 using Launcher.Core.Localization;
 using Launcher.Core.Migration;
 using Launcher.Core.Minecraft;
+using Launcher.Core.MinecraftServices;
 using Launcher.Core.Mods;
 using Launcher.Core.Mods.Modrinth;
 using Launcher.Core.Security;
@@ -156,6 +157,7 @@ public partial class App : Application
         services.AddTransient<InstanceModsDialog>();
 
         // Sign-in
+        services.AddSingleton<LoginViewModel>();
         services.AddSingleton<IDialogService, DialogService>();
         services.AddSingleton<IMicrosoftAuthService>(sp => ActivatorUtilities.CreateInstance<MicrosoftAuthService>(sp, new HttpClient()));
         services.AddSingleton<IBrokerAuthService, BrokerAuthService>();
@@ -165,6 +167,13 @@ public partial class App : Application
         services.AddTransient<OfflineLoginDialog>();
 
         // Account profile
+        services.AddSingleton<ISkinService, SkinService>();
+        services.AddSingleton(sp => new MinecraftServicesClient(new HttpClient(), sp.GetRequiredService<IMicrosoftAuthService>()));
+        services.AddSingleton<IMinecraftServicesClient>(sp => sp.GetRequiredService<MinecraftServicesClient>());
+        services.AddSingleton<ISkinLibraryStore>(_ => new SkinLibraryStore());
+        services.AddSingleton<IMinecraftProfileService, MinecraftProfileService>();
+        services.AddSingleton<MinecraftProfileViewModel>();
+        services.AddSingleton<AccountProfileViewModel>();
 
         // Social
         services.AddSingleton<RealtimeSocketService>();
