@@ -77,6 +77,13 @@ public partial class App : Application
             _services.GetRequiredService<OnboardingWindow>().ShowDialog();
         }
 
+        // Made the main window explicitly: the dialogs above were created first, and dialogs are owned by it.
+        var shell = _services.GetRequiredService<ShellWindow>();
+        MainWindow = shell;
+        shell.Show();
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        FollowGame(settings, _services.GetRequiredService<IGameLauncher>());
+
         _ = _services.GetRequiredService<IUpdateService>().CheckAsync();
         CheckMinimumVersionAsync().SafeFireAndForget(nameof(CheckMinimumVersionAsync));
         _services.GetRequiredService<IFunnelTelemetry>().Track(FunnelStep.AppStarted);
@@ -94,6 +101,26 @@ public partial class App : Application
         }
 
         base.OnExit(e);
+    }
+
+    /// <summary>Hides the launcher while the game runs and brings it back afterwards, as the settings say.</summary>
+    private void FollowGame(LauncherSettings settings, IGameLauncher launcher)
+    {
+        launcher.Started += (_, _) => Dispatcher.BeginInvoke(() =>
+        {
+            if (settings.AutoCloseOnLaunch)
+            {
+                MainWindow?.Hide();
+            }
+        });
+        launcher.Exited += (_, _) => Dispatcher.BeginInvoke(() =>
+        {
+            if (settings.ReopenOnGameExit && MainWindow is { IsVisible: false } window)
+            {
+                window.Show();
+                window.Activate();
+            }
+        });
     }
 
     private async Task CheckMinimumVersionAsync()
@@ -236,6 +263,8 @@ public partial class App : Application
         services.AddSingleton<SettingsViewModel>();
         services.AddTransient<OnboardingViewModel>();
         services.AddTransient<OnboardingWindow>();
+        services.AddSingleton<ShellViewModel>();
+        services.AddTransient<ShellWindow>();
 
         return services;
     }
