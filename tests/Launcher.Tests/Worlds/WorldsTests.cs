@@ -5,6 +5,7 @@ using Launcher.Core.Accounts;
 using Launcher.Core.Localization;
 using Launcher.Core.Security;
 using Launcher.Core.Worlds;
+using Launcher.Tests.Backend;
 
 namespace Launcher.Tests.Worlds;
 
@@ -148,7 +149,7 @@ public class WorldsTests
                 PellaTiaAccountId = "pt1", LinkedMicrosoftAccountId = "ms1",
             });
             accounts.AddOrUpdate(new Account { Id = "ms1", Username = "Steve", Uuid = "1234-abcd", AccountType = AccountType.Microsoft });
-            var tokens = new Tokens();
+            var tokens = new MemoryTokenStore();
             tokens.SetPellaTiaToken("pt1", "jwt");
             tokens.SetMinecraftAccessToken("ms1", "mc-token");
             var client = new WorldsClient(Http.Client());
@@ -187,22 +188,5 @@ public class WorldsTests
         }
 
         public void Dispose() => _dir.Dispose();
-    }
-
-    private sealed class Tokens : ITokenStore
-    {
-        private readonly Dictionary<string, string?> _values = [];
-
-        public string? GetPellaTiaToken(string pellaTiaAccountId) => _values.GetValueOrDefault("pt:" + pellaTiaAccountId);
-
-        public void SetPellaTiaToken(string pellaTiaAccountId, string? token) => _values["pt:" + pellaTiaAccountId] = token;
-
-        public string? GetMicrosoftRefreshToken(string accountId) => null;
-
-        public void SetMicrosoftRefreshToken(string accountId, string? refreshToken) { }
-
-        public string? GetMinecraftAccessToken(string accountId) => _values.GetValueOrDefault("mc:" + accountId);
-
-        public void SetMinecraftAccessToken(string accountId, string? accessToken) => _values["mc:" + accountId] = accessToken;
     }
 }
