@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using Launcher.Core.Json;
 using Anthropic;
 using Anthropic.Exceptions;
 using Anthropic.Models.Messages;
@@ -26,8 +27,6 @@ public sealed class AiChatService : IAiChatService
 
     /// <summary>Tools that run only after the player's go-ahead.</summary>
     private static readonly string[] ApprovalTools = ["set_instance_memory"];
-
-    private static readonly JsonSerializerOptions Snake = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     private static readonly IReadOnlyList<ToolUnion> Tools = JsonSerializer
         .Deserialize<List<Dictionary<string, JsonElement>>>(ToolsJson)!
@@ -194,7 +193,7 @@ public sealed class AiChatService : IAiChatService
                 case "get_system_specs":
                     return (Json(await _specs.GetAsync(ct)), false);
                 case "propose_modpack":
-                    var proposal = input.Deserialize<ModpackProposal>(Snake)!;
+                    var proposal = input.Deserialize<ModpackProposal>(LauncherJson.Snake)!;
                     var review = new ModpackReviewRequest(proposal with { PackId = proposal.PackId ?? Guid.NewGuid().ToString("N"), Mods = proposal.Mods ?? [] });
                     ReviewRequested?.Invoke(this, review);
                     var outcome = await review.Outcome.WaitAsync(ct);
@@ -215,7 +214,7 @@ public sealed class AiChatService : IAiChatService
     private static string? Text(JsonElement input, string name) =>
         input.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
-    private static string Json(object value) => JsonSerializer.Serialize(value, Snake);
+    private static string Json(object value) => JsonSerializer.Serialize(value, LauncherJson.Snake);
 
     private const string SystemPrompt = """
         You are the modpack assistant of a Minecraft launcher. Help the player build or improve a Minecraft instance.

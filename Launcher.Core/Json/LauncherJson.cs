@@ -13,6 +13,9 @@ public static class LauncherJson
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
     };
 
+    /// <summary>snake_case JSON of outside APIs (Modrinth, the AI model's tool input).</summary>
+    public static JsonSerializerOptions Snake { get; } = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
+
     /// <summary>The launcher's own files on disk: the same names, indented.</summary>
     public static JsonSerializerOptions File { get; } = new(Wire) { WriteIndented = true };
 }

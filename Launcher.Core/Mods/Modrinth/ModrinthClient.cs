@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Launcher.Core.Json;
 
 namespace Launcher.Core.Mods.Modrinth;
 
@@ -7,8 +8,6 @@ namespace Launcher.Core.Mods.Modrinth;
 public sealed class ModrinthClient : IModrinthClient
 {
     public const string BaseAddress = "https://api.modrinth.com/v2/";
-
-    private static readonly JsonSerializerOptions Wire = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     private readonly HttpClient _http;
 
@@ -44,9 +43,9 @@ public sealed class ModrinthClient : IModrinthClient
             return new Dictionary<string, ModrinthVersion>();
         }
 
-        using var response = await _http.PostAsJsonAsync(BaseAddress + "version_files", new { hashes = sha1Hashes, algorithm = "sha1" }, Wire);
+        using var response = await _http.PostAsJsonAsync(BaseAddress + "version_files", new { hashes = sha1Hashes, algorithm = "sha1" }, LauncherJson.Snake);
         response.EnsureSuccessStatusCode();
-        return (await response.Content.ReadFromJsonAsync<Dictionary<string, ModrinthVersion>>(Wire))!;
+        return (await response.Content.ReadFromJsonAsync<Dictionary<string, ModrinthVersion>>(LauncherJson.Snake))!;
     }
 
     public Task<ModrinthVersion> GetVersionAsync(string versionId, CancellationToken ct = default) =>
@@ -56,7 +55,7 @@ public sealed class ModrinthClient : IModrinthClient
         await GetAsync<List<ModrinthVersion>>($"project/{Uri.EscapeDataString(projectIdOrSlug)}/version?game_versions={Query(new[] { gameVersion })}"
             + (string.IsNullOrEmpty(loader) ? "" : $"&loaders={Query(new[] { loader })}"), ct);
 
-    private async Task<T> GetAsync<T>(string path, CancellationToken ct) => (await _http.GetFromJsonAsync<T>(BaseAddress + path, Wire, ct))!;
+    private async Task<T> GetAsync<T>(string path, CancellationToken ct) => (await _http.GetFromJsonAsync<T>(BaseAddress + path, LauncherJson.Snake, ct))!;
 
     /// <summary>A JSON array as a query value, as Modrinth's list parameters take it.</summary>
     private static string Query(object value) => Uri.EscapeDataString(JsonSerializer.Serialize(value));
