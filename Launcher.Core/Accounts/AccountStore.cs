@@ -11,6 +11,9 @@ public sealed class AccountStore : IAccountStore
 
     private readonly string _path;
     private readonly object _gate = new();
+    // Where Changed is raised for a write from another thread: the context (the UI thread) the store was created on.
+    private readonly SynchronizationContext? _context = SynchronizationContext.Current;
+    private readonly int _threadId = Environment.CurrentManagedThreadId;
     private List<Account> _accounts;
 
     public AccountStore(string? path = null)
@@ -144,6 +147,13 @@ public sealed class AccountStore : IAccountStore
             File.WriteAllText(_path, JsonSerializer.Serialize(_accounts, LauncherJson.File));
         }
 
-        Changed?.Invoke(this, EventArgs.Empty);
+        if (_context is null || Environment.CurrentManagedThreadId == _threadId)
+        {
+            Changed?.Invoke(this, EventArgs.Empty);
+        }
+        else
+        {
+            _context.Post(_ => Changed?.Invoke(this, EventArgs.Empty), null);
+        }
     }
 }

@@ -75,4 +75,37 @@ public class FoundationTests
         Assert.Single(reloaded.GetAll(), a => a.IsDefault);
         Assert.Equal("Renamed", reloaded.GetByUuid("u3")?.Username);
     }
+
+    [Fact]
+    public void Account_store_raises_Changed_for_a_write_from_another_thread_on_the_context_it_was_created_on()
+    {
+        using var dir = new TempDir();
+        var ui = new QueueContext();
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(ui);
+        var store = new AccountStore(dir.File("accounts.json"));
+        SynchronizationContext.SetSynchronizationContext(previous);
+        var raised = 0;
+        store.Changed += (_, _) => raised++;
+
+        var writer = new Thread(() => store.AddOrUpdate(new Account { Id = "a", Username = "P", Uuid = "u" }));
+        writer.Start();
+        writer.Join();
+
+        Assert.Single(store.GetAll());
+        Assert.Equal(0, raised);
+        while (ui.Posted.TryDequeue(out var work))
+        {
+            work();
+        }
+
+        Assert.Equal(1, raised);
+    }
+
+    private sealed class QueueContext : SynchronizationContext
+    {
+        public System.Collections.Concurrent.ConcurrentQueue<Action> Posted { get; } = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => Posted.Enqueue(() => d(state));
+    }
 }
