@@ -38,6 +38,9 @@ public sealed record Account
 
     public AuthProvider AuthProvider { get; init; }
 
+    /// <summary>The broker's id of a Microsoft account signed in through it; its tokens are renewed there.</summary>
+    public string? HomeAccountId { get; init; }
+
     public bool IsDefault { get; init; }
 
     /// <summary>The backend account this one is linked to; its token is kept in the token store.</summary>

@@ -5,6 +5,10 @@ public interface IBrokerAuthService
 {
     /// <exception cref="BrokerAuthException">The broker is unavailable, was cancelled or failed.</exception>
     Task<BrokerTokenResult?> AcquireTokenInteractiveAsync(CancellationToken ct);
+
+    /// <summary>A new Microsoft access token for an account signed in through the broker, without a window.</summary>
+    /// <exception cref="BrokerAuthException">The broker refused; the account must sign in again.</exception>
+    Task<string> AcquireTokenSilentAsync(string homeAccountId, CancellationToken ct);
 }
 
 public sealed record BrokerTokenResult(string AccessToken, string HomeAccountId);

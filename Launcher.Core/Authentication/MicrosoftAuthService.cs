@@ -31,12 +31,14 @@ public sealed class MicrosoftAuthService : IMicrosoftAuthService
     private readonly HttpClient _http;
     private readonly IAccountStore _accounts;
     private readonly ITokenStore _tokens;
+    private readonly IBrokerAuthService _broker;
 
-    public MicrosoftAuthService(HttpClient http, IAccountStore accounts, ITokenStore tokens)
+    public MicrosoftAuthService(HttpClient http, IAccountStore accounts, ITokenStore tokens, IBrokerAuthService broker)
     {
         _http = http;
         _accounts = accounts;
         _tokens = tokens;
+        _broker = broker;
     }
 
     public async Task<DeviceCode> StartDeviceCodeFlowAsync(CancellationToken ct)
@@ -89,12 +91,13 @@ public sealed class MicrosoftAuthService : IMicrosoftAuthService
     }
 
     public Task<Account> CompleteAuthenticationAsync(MicrosoftToken token, IProgress<MicrosoftAuthStep> progress, CancellationToken ct) =>
-        SignInAsync(token.AccessToken, token.RefreshToken, AuthProvider.DeviceCode, progress, ct);
+        SignInAsync(token.AccessToken, token.RefreshToken, null, AuthProvider.DeviceCode, progress, ct);
 
-    /// <summary>No refresh token comes from the broker: the account signs in again once its Minecraft token expired.</summary>
+    /// <summary>No refresh token comes from the broker: the account keeps the broker's home account id, and its
+    /// Microsoft token is renewed silently through the broker.</summary>
     public Task<Account> CompleteWamAuthenticationAsync(
         string accessToken, string homeAccountId, IProgress<MicrosoftAuthStep> progress, CancellationToken ct) =>
-        SignInAsync(accessToken, null, AuthProvider.Wam, progress, ct);
+        SignInAsync(accessToken, null, homeAccountId, AuthProvider.Wam, progress, ct);
 
     public async Task<string?> GetMinecraftAccessTokenAsync(string accountId, CancellationToken ct)
     {
@@ -123,6 +126,11 @@ public sealed class MicrosoftAuthService : IMicrosoftAuthService
     {
         _tokens.SetMicrosoftRefreshToken(account.Id, null);
         _tokens.SetMinecraftAccessToken(account.Id, null);
+        if (_accounts.GetById(account.Id) is { HomeAccountId: not null } stored)
+        {
+            _accounts.AddOrUpdate(stored with { HomeAccountId = null });
+        }
+
         return Task.CompletedTask;
     }
 
@@ -138,7 +146,8 @@ public sealed class MicrosoftAuthService : IMicrosoftAuthService
     }
 
     private async Task<Account> SignInAsync(
-        string accessToken, string? refreshToken, AuthProvider provider, IProgress<MicrosoftAuthStep> progress, CancellationToken ct)
+        string accessToken, string? refreshToken, string? homeAccountId, AuthProvider provider, IProgress<MicrosoftAuthStep> progress,
+        CancellationToken ct)
     {
         var minecraftToken = await MinecraftLoginAsync(accessToken, progress, ct);
         progress.Report(MicrosoftAuthStep.Ownership);
@@ -162,6 +171,7 @@ public sealed class MicrosoftAuthService : IMicrosoftAuthService
             Username = (string)profile["name"]!,
             AccountType = AccountType.Microsoft,
             AuthProvider = provider,
+            HomeAccountId = homeAccountId,
             SkinUrl = (string?)skin?["url"],
             SkinVariant = ((string?)skin?["variant"])?.ToLowerInvariant(),
             NeedsReauth = false,
@@ -172,9 +182,22 @@ public sealed class MicrosoftAuthService : IMicrosoftAuthService
         return _accounts.GetById(account.Id) ?? account;
     }
 
-    /// <summary>A new Microsoft token from the stored refresh token; null when there is none or Microsoft refuses it.</summary>
+    /// <summary>A new Microsoft token from the broker for a broker account, else from the stored refresh token; null
+    /// when there is none or the broker or Microsoft refuses it.</summary>
     private async Task<MicrosoftToken?> RefreshAsync(string accountId, CancellationToken ct)
     {
+        if (_accounts.GetById(accountId) is { AuthProvider: AuthProvider.Wam, HomeAccountId: { } homeAccountId })
+        {
+            try
+            {
+                return new MicrosoftToken(await _broker.AcquireTokenSilentAsync(homeAccountId, ct), null);
+            }
+            catch (BrokerAuthException)
+            {
+                return null;
+            }
+        }
+
         var refreshToken = _tokens.GetMicrosoftRefreshToken(accountId);
         if (refreshToken is null)
         {

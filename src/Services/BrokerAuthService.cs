@@ -34,4 +34,17 @@ public sealed class BrokerAuthService : IBrokerAuthService
             throw new BrokerAuthException(ex.Message, ex);
         }
     }
+
+    public async Task<string> AcquireTokenSilentAsync(string homeAccountId, CancellationToken ct)
+    {
+        try
+        {
+            var account = await _app.GetAccountAsync(homeAccountId);
+            return (await _app.AcquireTokenSilent([MicrosoftAuthService.XboxScope], account).ExecuteAsync(ct)).AccessToken;
+        }
+        catch (MsalException ex)
+        {
+            throw new BrokerAuthException(ex.Message, ex);
+        }
+    }
 }

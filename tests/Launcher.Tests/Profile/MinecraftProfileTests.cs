@@ -40,7 +40,7 @@ public class MinecraftProfileTests : IDisposable
         _http = new FakeHttp(r => _answers.TryGetValue($"{r.Method} {r.RequestUri!.AbsolutePath}", out var answer)
             ? answer()
             : new HttpResponseMessage(HttpStatusCode.InternalServerError));
-        _client = new MinecraftServicesClient(_http.Client(), new MicrosoftAuthService(_http.Client(), _accounts, _tokens));
+        _client = new MinecraftServicesClient(_http.Client(), new MicrosoftAuthService(_http.Client(), _accounts, _tokens, null!));
         _library = new SkinLibraryStore(_dir.File("library"));
         _profiles = new MinecraftProfileService(_client, _library, _accounts, _backend.Client(), _tokens);
     }

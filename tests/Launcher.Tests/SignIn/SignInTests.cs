@@ -41,7 +41,7 @@ public class SignInTests : IDisposable
     {
         _accounts = new AccountStore(_dir.File("accounts.json"));
         _http = new FakeHttp(r => _answers[r.RequestUri!.AbsolutePath]());
-        _auth = new MicrosoftAuthService(_http.Client(), _accounts, _tokens);
+        _auth = new MicrosoftAuthService(_http.Client(), _accounts, _tokens, new SilentBroker("home1"));
     }
 
     public void Dispose() => _dir.Dispose();
@@ -154,6 +154,19 @@ public class SignInTests : IDisposable
         Assert.Equal("jwt2", _tokens.GetPellaTiaToken("pt2"));
     }
 
+    [Fact]
+    public async Task A_broker_account_reaches_Xbox_and_renews_its_Minecraft_token_through_the_broker()
+    {
+        var account = await _auth.CompleteWamAuthenticationAsync("wam", "home1", new Progress<MicrosoftAuthStep>(), default);
+        _tokens.SetMinecraftAccessToken(account.Id, Jwt(DateTimeOffset.UtcNow.AddMinutes(1)));
+
+        Assert.Equal("Gamer", (await _auth.GetXboxSocialContextAsync(account.Id))?.Gamertag);
+        Assert.Contains("\"RpsTicket\":\"d=silent\"", Body("/user/authenticate"));
+        Assert.Equal(McJwt, await _auth.GetMinecraftAccessTokenAsync(account.Id, default));
+        Assert.False(_accounts.GetById(account.Id)!.NeedsReauth);
+        Assert.DoesNotContain(_http.Requests, r => r.Request.RequestUri!.AbsolutePath == TokenPath);
+    }
+
     private Task<Account> SignInAsync() =>
         _auth.CompleteAuthenticationAsync(new MicrosoftToken("ms", "rt"), new Progress<MicrosoftAuthStep>(), default);
 
@@ -166,5 +179,17 @@ public class SignInTests : IDisposable
     {
         public Task<BrokerTokenResult?> AcquireTokenInteractiveAsync(CancellationToken ct) =>
             throw new BrokerAuthException("No broker here.");
+
+        public Task<string> AcquireTokenSilentAsync(string homeAccountId, CancellationToken ct) =>
+            throw new BrokerAuthException("No broker here.");
+    }
+
+    /// <summary>Answers the silent call only for the one account it signed in.</summary>
+    private sealed class SilentBroker(string homeAccountId) : IBrokerAuthService
+    {
+        public Task<BrokerTokenResult?> AcquireTokenInteractiveAsync(CancellationToken ct) => throw new NotSupportedException();
+
+        public Task<string> AcquireTokenSilentAsync(string id, CancellationToken ct) =>
+            id == homeAccountId ? Task.FromResult("silent") : throw new BrokerAuthException("Unknown account.");
     }
 }
