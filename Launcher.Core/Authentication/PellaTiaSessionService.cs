@@ -31,8 +31,8 @@ public sealed class PellaTiaSessionService : IPellaTiaAuthService, IPellaTiaClai
         }
     }
 
-    /// <summary>Uses the Minecraft access token the Microsoft sign-in stored for the account; without one
-    /// the account stays as it is.</summary>
+    /// <summary>Uses the Minecraft access token the Microsoft sign-in stored for the account; without one, or when
+    /// the backend fails, the account stays as it is.</summary>
     public async Task<Account?> EnsureClaimedAsync(Account account, CancellationToken ct)
     {
         var minecraftToken = _tokens.GetMinecraftAccessToken(account.Id);
@@ -41,8 +41,16 @@ public sealed class PellaTiaSessionService : IPellaTiaAuthService, IPellaTiaClai
             return null;
         }
 
-        var session = await _api.ClaimMicrosoftAccountAsync(minecraftToken, ct).ConfigureAwait(false);
-        return Store(account, session);
+        try
+        {
+            var session = await _api.ClaimMicrosoftAccountAsync(minecraftToken, ct).ConfigureAwait(false);
+            return Store(account, session);
+        }
+        catch (Exception ex) when (ex is PellaTiaApiException or HttpRequestException or TaskCanceledException
+                                   && !ct.IsCancellationRequested)
+        {
+            return null;
+        }
     }
 
     public async Task<OfflineActivation> TryActivateAsync(Account account, CancellationToken ct)

@@ -176,38 +176,59 @@ public sealed partial class FriendsViewModel : ObservableObject
     }
 
     /// <summary>Sends a friend request to a suggestion, or accepts the one it sent.</summary>
-    [RelayCommand(FlowExceptionsToTaskScheduler = true)]
+    [RelayCommand]
     private async Task XboxSuggestionActAsync(XboxSuggestionViewModel? row)
     {
         if (row is not { CanAct: true } || Jwt() is not { } jwt) return;
-        if (row.IsPendingIn)
+        try
         {
-            await _api.AcceptFriendRequestAsync(jwt, row.Uuid);
-            row.MarkDone(_loc["Friends.Xbox.Friends"]);
-            Relist();
+            if (row.IsPendingIn)
+            {
+                await _api.AcceptFriendRequestAsync(jwt, row.Uuid);
+                row.MarkDone(_loc["Friends.Xbox.Friends"]);
+                Relist();
+            }
+            else
+            {
+                await _api.SendFriendRequestAsync(jwt, row.Uuid);
+                row.MarkDone(_loc["Friends.Xbox.PendingOut"]);
+            }
         }
-        else
+        catch
         {
-            await _api.SendFriendRequestAsync(jwt, row.Uuid);
-            row.MarkDone(_loc["Friends.Xbox.PendingOut"]);
+            Party.StatusText = _loc["Friends.Error"];
         }
     }
 
     /// <summary>Accepts an Xbox friend request by adding its sender on Xbox.</summary>
-    [RelayCommand(FlowExceptionsToTaskScheduler = true)]
+    [RelayCommand]
     private async Task AcceptXboxRequestAsync(XboxIncomingRequestViewModel? request)
     {
         if (request is null || _xbox is null) return;
-        await _xboxSocial.AddFriendAsync(_xbox.AuthHeader, request.Xuid);
-        XboxIncoming.Remove(request);
+        try
+        {
+            await _xboxSocial.AddFriendAsync(_xbox.AuthHeader, request.Xuid);
+            XboxIncoming.Remove(request);
+        }
+        catch
+        {
+            Party.StatusText = _loc["Friends.Error"];
+        }
     }
 
-    [RelayCommand(FlowExceptionsToTaskScheduler = true)]
+    [RelayCommand]
     private async Task AddOnXboxAsync(FriendPersonViewModel? friend)
     {
         if (friend?.Xuid is null || _xbox is null) return;
-        await _xboxSocial.AddFriendAsync(_xbox.AuthHeader, friend.Xuid);
-        friend.CanAddOnXbox = false;
+        try
+        {
+            await _xboxSocial.AddFriendAsync(_xbox.AuthHeader, friend.Xuid);
+            friend.CanAddOnXbox = false;
+        }
+        catch
+        {
+            Party.StatusText = _loc["Friends.Error"];
+        }
     }
 
     [RelayCommand]

@@ -78,7 +78,7 @@ public sealed partial class OfflineLoginViewModel : ObservableObject
 
             result = _accounts.GetById(account.Id);
         }
-        catch (PellaTiaApiException)
+        catch (PellaTiaApiException ex) when (ex.StatusCode < 500)
         {
             ErrorText = _loc["Auth.Offline.BadPassword"];
         }
@@ -86,7 +86,7 @@ public sealed partial class OfflineLoginViewModel : ObservableObject
         {
             ErrorText = string.Format(_loc["Login.Error.AccountLimit"], ex.Limit);
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or PellaTiaApiException)
         {
             ErrorText = _loc["Profile.Activate.Unavailable"];
         }

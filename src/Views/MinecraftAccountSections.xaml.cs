@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using Launcher.App.ViewModels;
 
 namespace Launcher.App.Views;
 
@@ -8,10 +10,21 @@ namespace Launcher.App.Views;
 public partial class MinecraftAccountSections : UserControl
 {
     /// <summary>
-    /// Code-behind only loads the XAML; behaviour lives in bindings.
+    /// Code-behind loads the XAML and copies the activation password; the rest lives in bindings.
     /// </summary>
     public MinecraftAccountSections()
     {
         InitializeComponent();
+    }
+
+    /// <summary>
+    /// PasswordBox.Password cannot be bound, so each change is copied to the view model by hand.
+    /// </summary>
+    private void ActPassword_Changed(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is AccountProfileViewModel viewModel && sender is PasswordBox box)
+        {
+            viewModel.ActPassword = box.Password;
+        }
     }
 }

@@ -91,6 +91,21 @@ public class SignInTests : IDisposable
     }
 
     [Fact]
+    public async Task Microsoft_sign_in_ends_in_Done_unclaimed_when_the_backend_fails()
+    {
+        _backend.On("POST /api/auth/microsoft", "", HttpStatusCode.ServiceUnavailable);
+        var vm = new MicrosoftLoginViewModel(_auth, new FailingBroker(), Loc,
+            new PellaTiaSessionService(_backend.Client(), _accounts, _tokens), copyToClipboard: _ => { });
+        Account? signedIn = null;
+        vm.Succeeded += (_, account) => signedIn = account;
+
+        await vm.StartCommand.ExecuteAsync(null);
+
+        Assert.Equal((MicrosoftLoginPhase.Done, null), (vm.Phase, vm.ErrorText));
+        Assert.Equal(("Steve", null), (signedIn?.Username, signedIn?.PellaTiaAccountId));
+    }
+
+    [Fact]
     public async Task An_xsts_refusal_gives_its_reason_and_the_limit_refuses_a_21st_account()
     {
         var xsts = _answers["/xsts/authorize"];
@@ -165,6 +180,24 @@ public class SignInTests : IDisposable
         Assert.Equal(McJwt, await _auth.GetMinecraftAccessTokenAsync(account.Id, default));
         Assert.False(_accounts.GetById(account.Id)!.NeedsReauth);
         Assert.DoesNotContain(_http.Requests, r => r.Request.RequestUri!.AbsolutePath == TokenPath);
+    }
+
+    [Fact]
+    public async Task Offline_sign_in_shows_the_unreachable_text_for_a_server_error_and_a_timeout()
+    {
+        var timeout = new PellaTiaApiClient(new HttpClient(new FakeHttp(_ => throw new TaskCanceledException())), "https://backend.test");
+        foreach (var api in new[] { _backend.On("POST /api/auth/login", "", HttpStatusCode.InternalServerError).Client(), timeout })
+        {
+            var vm = new OfflineLoginViewModel(_accounts, api, new PellaTiaSessionService(api, _accounts, _tokens), Loc)
+            {
+                Username = "Notch",
+                Password = "good",
+            };
+
+            await vm.SignInCommand.ExecuteAsync(null);
+
+            Assert.Equal("PellaTia can't be reached right now. Try again later.", vm.ErrorText);
+        }
     }
 
     private Task<Account> SignInAsync() =>
