@@ -71,8 +71,11 @@ public sealed partial class InstallationsViewModel : ObservableObject
         Instances.Clear();
         foreach (var instance in list)
         {
-            // A card still preparing a launch or an export is kept: disposing it would cancel that launch.
-            Instances.Add(old.FirstOrDefault(c => c.Id == instance.Id && c.IsBusy)
+            // A card still preparing a launch or an export is kept, with the instance as stored now:
+            // disposing it would cancel that launch.
+            var kept = old.FirstOrDefault(c => c.Id == instance.Id && c.IsBusy);
+            kept?.Refresh(instance);
+            Instances.Add(kept
                 ?? new InstanceCardViewModel(instance, _launcher, _loc, _instances, _exporter, _dialogs, _javaProvisioner));
         }
 

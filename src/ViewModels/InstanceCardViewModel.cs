@@ -51,7 +51,14 @@ public sealed partial class InstanceCardViewModel : ObservableObject, IDisposabl
         _launcher.Exited += OnExited;
     }
 
-    public Instance Model { get; }
+    public Instance Model { get; private set; }
+
+    /// <summary>Shows the instance as stored now (a card kept while busy across a rebuild of the list).</summary>
+    public void Refresh(Instance model)
+    {
+        Model = model;
+        OnPropertyChanged(string.Empty);
+    }
 
     public string Id => Model.Id;
     public string Name => Model.Name;
