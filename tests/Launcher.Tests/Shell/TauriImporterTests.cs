@@ -35,4 +35,19 @@ public class TauriImporterTests
         Assert.Equal(("Survival", "1.21.1", "fabric"), (instance.Name, instance.Version, instance.Loader));
         Assert.True(File.Exists(Path.Combine(instance.GameDir, "saves", "World", "level.dat")));
     }
+
+    [Fact]
+    public async Task Import_skips_an_account_without_a_name_or_uuid()
+    {
+        using var dir = new TempDir();
+        File.WriteAllText(dir.File("accounts.json"), """
+            [{"username":"","uuid":"u1"},{"username":"Nouuid"},{"username":"Alex","uuid":"u2"}]
+            """);
+        var accounts = new AccountStore(dir.File("store.json"));
+
+        var result = await new TauriImporter(dir.Path).RunAsync(accounts, new InstanceStore(dir.File("instances")), new LauncherSettings(), null, default);
+
+        Assert.Equal(1, result.Accounts.Imported);
+        Assert.Equal("Alex", Assert.Single(accounts.GetAll()).Username);
+    }
 }
