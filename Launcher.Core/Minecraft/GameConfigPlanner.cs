@@ -43,8 +43,6 @@ public sealed record GameConfigPlan
 /// <summary>Turns the player's preferences, the hardware and a proposal into game options and mods.</summary>
 public static class GameConfigPlanner
 {
-    private const string MinimapMod = "xaeros-minimap";
-
     // Iris and Oculus, by Modrinth slug and project id.
     private static readonly string[] ShaderLoaders = ["iris", "YL57xq9U", "oculus", "GchcoXML"];
 
@@ -109,10 +107,10 @@ public static class GameConfigPlanner
             return proposal;
         }
 
-        var missing = preferences.RequiredMods.Concat(preferences.Minimap ? [MinimapMod] : [])
-            .Distinct(StringComparer.OrdinalIgnoreCase)
-            .Where(slug => !proposal.Mods.Any(m => string.Equals(m.ProjectId, slug, StringComparison.OrdinalIgnoreCase)))
-            .Select(slug => new ProposedMod("modrinth", slug, null, slug, null, "mod", label))
+        var missing = RequiredModCatalog.Resolve(preferences.RequiredMods).Concat(preferences.Minimap ? [RequiredModCatalog.Minimap] : [])
+            .Where(spec => !proposal.Mods.Any(m => string.Equals(m.ProjectId, spec.Slug, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(m.Title, spec.Name, StringComparison.OrdinalIgnoreCase)))
+            .Select(spec => new ProposedMod("modrinth", spec.Slug, null, spec.Name, null, "mod", label))
             .ToList();
         return missing.Count == 0 ? proposal : proposal with { Mods = [.. missing, .. proposal.Mods] };
     }

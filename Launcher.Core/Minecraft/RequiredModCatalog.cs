@@ -9,7 +9,7 @@ public sealed record RequiredModSpec(string Slug, string Name, string Category);
 public static class RequiredModCatalog
 {
     /// <summary>The mod a wanted minimap brings (<see cref="GamePreferences.Minimap"/>).</summary>
-    private static readonly RequiredModSpec Minimap = new("xaeros-minimap", "Xaero's Minimap", "minimap");
+    internal static readonly RequiredModSpec Minimap = new("xaeros-minimap", "Xaero's Minimap", "minimap");
 
     public static IReadOnlyList<RequiredModSpec> All { get; } =
     [

@@ -166,6 +166,18 @@ public class AiTests : IDisposable
     }
 
     [Fact]
+    public void Preferred_mods_take_their_catalog_name_and_are_not_added_twice()
+    {
+        var proposal = new ModpackProposal("p", "Pack", "Why", new ProposalTarget("new_instance", null, null, "1.21.1", "fabric", null, null, false, null),
+            [new ProposedMod(null, "9eGKb6K1", null, "Simple Voice Chat", null, "mod", "Talk")]);
+        var prefs = new GamePreferences { RequiredMods = ["simple-voice-chat", "emotecraft"] };
+
+        var mods = GameConfigPlanner.EnsurePreferredMods(proposal, prefs, "From your preferences").Mods;
+
+        Assert.Equal(["Emotecraft", "Simple Voice Chat"], mods.Select(m => m.Title));
+    }
+
+    [Fact]
     public async Task The_review_shows_modrinth_descriptions_and_returns_the_edited_mod_list()
     {
         var modrinth = new FakeHttp(r => FakeHttp.Json(r.RequestUri!.AbsolutePath.EndsWith("/projects")
