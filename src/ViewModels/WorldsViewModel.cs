@@ -229,10 +229,10 @@ public sealed partial class WorldsViewModel : ObservableObject
                 new WorldsInvitationAcceptRequest(identity, null), Guid.NewGuid().ToString("N"), generation.Cancellation);
             if (!_session.IsCurrent(generation)) return;
             Invitation = "";
-            StatusText = string.Format(_loc["Worlds.Joined"], preview.WorldName);
             // Reload so the joined world appears; LoadAsync bumps the operation counter, so this
             // method's finally leaves IsBusy to it.
             await LoadAsync();
+            StatusText = string.Format(_loc["Worlds.Joined"], preview.WorldName);
         }
         catch (Exception error) { ErrorText = SafeMessage(error); }
         finally { if (operation == _uiOperation && _session.IsCurrent(generation)) IsBusy = false; }
