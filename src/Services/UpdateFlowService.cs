@@ -6,8 +6,13 @@ namespace Launcher.App.Services;
 public enum UpdateFlowState
 {
     Idle,
+    Checking,
+    Available,
     Downloading,
     Ready,
+    ApplyingUpdate,
+    UpToDate,
+    Error,
 }
 
 /// <summary>Payload of the non-modal <see cref="IUpdateService.FlowChanged"/> event.</summary>
