@@ -107,7 +107,7 @@ public static class GameConfigPlanner
             return proposal;
         }
 
-        var missing = RequiredModCatalog.Resolve(preferences.RequiredMods).Concat(preferences.Minimap ? [RequiredModCatalog.Minimap] : [])
+        var missing = RequiredModCatalog.Picked(preferences)
             .Where(spec => !proposal.Mods.Any(m => string.Equals(m.ProjectId, spec.Slug, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(m.Title, spec.Name, StringComparison.OrdinalIgnoreCase)))
             .Select(spec => new ProposedMod("modrinth", spec.Slug, null, spec.Name, null, "mod", label))

@@ -9,7 +9,7 @@ public sealed record RequiredModSpec(string Slug, string Name, string Category);
 public static class RequiredModCatalog
 {
     /// <summary>The mod a wanted minimap brings (<see cref="GamePreferences.Minimap"/>).</summary>
-    internal static readonly RequiredModSpec Minimap = new("xaeros-minimap", "Xaero's Minimap", "minimap");
+    private static readonly RequiredModSpec Minimap = new("xaeros-minimap", "Xaero's Minimap", "minimap");
 
     public static IReadOnlyList<RequiredModSpec> All { get; } =
     [
@@ -27,10 +27,14 @@ public static class RequiredModCatalog
     public static IReadOnlyList<RequiredModSpec> Resolve(IReadOnlyList<string> slugs) =>
         All.Where(s => slugs.Contains(s.Slug, StringComparer.OrdinalIgnoreCase)).ToList();
 
+    /// <summary>The entries of the player's picked mods, then the minimap when wanted.</summary>
+    public static IEnumerable<RequiredModSpec> Picked(GamePreferences preferences) =>
+        Resolve(preferences.RequiredMods).Concat(preferences.Minimap ? [Minimap] : []);
+
     /// <summary>One line per purpose served twice by the picked mods (the wanted minimap included),
     /// e.g. "voice: Simple Voice Chat, Plasmo Voice".</summary>
     public static IReadOnlyList<string> FindConflicts(GamePreferences preferences) =>
-        Resolve(preferences.RequiredMods).Concat(preferences.Minimap ? [Minimap] : [])
+        Picked(preferences)
             .GroupBy(s => s.Category)
             .Where(g => g.Count() > 1)
             .Select(g => $"{g.Key}: {string.Join(", ", g.Select(s => s.Name))}")
