@@ -467,7 +467,10 @@ internal sealed class AmbientSceneController
             stop.Color = to;
             return;
         }
-        var a = new ColorAnimation(to, duration ?? PaletteFade) { FillBehavior = FillBehavior.Stop };
+        // The fade starts from the colour shown now; the base value takes the target, so the
+        // stop keeps it once the fade ends and lets go.
+        var a = new ColorAnimation(stop.Color, to, duration ?? PaletteFade) { FillBehavior = FillBehavior.Stop };
+        stop.Color = to;
         // Colour fades are capped at 20 frames a second.
         Timeline.SetDesiredFrameRate(a, 20);
         stop.BeginAnimation(GradientStop.ColorProperty, a);
@@ -481,7 +484,8 @@ internal sealed class AmbientSceneController
             element.Opacity = to;
             return;
         }
-        var a = new DoubleAnimation(to, duration ?? PaletteFade) { FillBehavior = FillBehavior.Stop };
+        var a = new DoubleAnimation(element.Opacity, to, duration ?? PaletteFade) { FillBehavior = FillBehavior.Stop };
+        element.Opacity = to;
         Timeline.SetDesiredFrameRate(a, 20);
         element.BeginAnimation(UIElement.OpacityProperty, a);
     }
