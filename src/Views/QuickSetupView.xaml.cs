@@ -27,9 +27,17 @@ public partial class QuickSetupView : UserControl
 
     /// <summary>
     /// Only a QuickSetupViewModel is kept; any other DataContext leaves the view with nothing to
-    /// follow.
+    /// follow. A loaded view moves its subscription from the old view model to the new one.
     /// </summary>
-    private void OnDataContextChanged(object? sender, DependencyPropertyChangedEventArgs e) => this._vm = e.NewValue as QuickSetupViewModel;
+    private void OnDataContextChanged(object? sender, DependencyPropertyChangedEventArgs e)
+    {
+        this.OnUnloaded(sender, new RoutedEventArgs());
+        this._vm = e.NewValue as QuickSetupViewModel;
+        if (this.IsLoaded)
+        {
+            this.OnLoaded(sender, new RoutedEventArgs());
+        }
+    }
 
     private void OnLoaded(object? sender, RoutedEventArgs e)
     {
