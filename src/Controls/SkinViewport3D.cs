@@ -65,7 +65,7 @@ public sealed class SkinViewport3D : Grid
     /// With the front faces on +Z and the camera on +Z, yaw 0 shows the front and 180 the back.
     /// FlipFrontBack switches between these two values.
     /// </summary>
-    private readonly AxisAngleRotation3D _yaw = new(new Vector3D(0, 1, 0), 200);
+    private readonly AxisAngleRotation3D _yaw = new(new Vector3D(0, 1, 0), 20);
     private readonly AxisAngleRotation3D _pitch = new(new Vector3D(1, 0, 0), -8);
     private readonly DispatcherTimer _idleSpin;
     private System.Windows.Point _dragStart;
