@@ -102,6 +102,9 @@ public sealed class DmInboxService
 
         lock (_gate)
         {
+            // A snapshot that lands after a switch to another account is dropped, so it can't
+            // refill the cache the switch cleared.
+            if (OwnAccountId != session.Value.accountId) return;
             // The cache is replaced wholesale with the server's counts, which also undoes any
             // local unread clears. Threads without an id are dropped, and for a duplicate id the
             // last one wins.

@@ -96,6 +96,7 @@ public sealed class PartyService
 
     public async Task RefreshAsync(CancellationToken ct = default)
     {
+        var accountId = _accounts.GetDefault()?.PellaTiaAccountId;
         var jwt = Jwt();
         if (jwt is null) return;
 
@@ -108,6 +109,9 @@ public sealed class PartyService
 
         lock (_gate)
         {
+            // A response that lands after a switch to another account is dropped, so it can't
+            // refill the state the switch cleared.
+            if (_accounts.GetDefault()?.PellaTiaAccountId != accountId) return;
             // A party without an Id counts as no party.
             _party = mine.Party?.Id is null ? null : mine.Party;
             _invites.Clear();

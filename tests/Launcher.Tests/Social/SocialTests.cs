@@ -62,6 +62,36 @@ public sealed class SocialTests : IDisposable
         Assert.Equal((0, 3), (inbox.UnreadFor("Sam"), inbox.UnreadFor("Alex")));
     }
 
+    [Fact]
+    public async Task Inbox_and_party_drop_a_refresh_answered_after_an_account_switch()
+    {
+        (AccountStore, PellaTiaApiClient) Switching(string file)
+        {
+            var accounts = new AccountStore(_dir.File(file));
+            accounts.AddOrUpdate(new Account { Id = "a1", Username = "Me", Uuid = "u-me", AccountType = AccountType.PellaTia, PellaTiaAccountId = "me" });
+            accounts.AddOrUpdate(new Account { Id = "a2", Username = "Two", Uuid = "u-2", AccountType = AccountType.PellaTia, PellaTiaAccountId = "two" });
+            // The switch to the second account lands while the first one's answer is on the wire.
+            var http = new FakeHttp(_ =>
+            {
+                accounts.SetDefault("a2");
+                return FakeHttp.Json("""{"threads":[{"otherAccountId":"p1","unreadCount":2}],"party":{"id":"x1","leaderAccountId":"me"}}""");
+            });
+            return (accounts, new PellaTiaApiClient(http.Client(), "https://backend.test"));
+        }
+
+        _tokens.SetPellaTiaToken("me", null);
+        var (inboxAccounts, inboxApi) = Switching("inbox.json");
+        var (partyAccounts, partyApi) = Switching("party.json");
+        var inbox = new DmInboxService(inboxAccounts, _tokens, inboxApi, _socket);
+        var party = new PartyService(partyAccounts, _tokens, partyApi, _socket, _game);
+        _tokens.SetPellaTiaToken("me", "jwt");
+
+        await inbox.RefreshAsync();
+        await party.RefreshAsync();
+
+        Assert.Equal((0, null), (inbox.TotalUnread, party.Current));
+    }
+
     [Theory]
     [InlineData(HttpStatusCode.OK, null)]
     [InlineData(HttpStatusCode.Forbidden, "Chat.Error.Blocked")]
