@@ -166,10 +166,11 @@ public sealed class RealtimeSocketService : IAsyncDisposable
                 catch (Exception ex) { _logger.LogDebug(ex, "Bad party:joinServer payload ignored."); }
             });
             socket.OnError += (_, e) => _logger.LogDebug("socket.io error: {Error}", e);
-            await socket.ConnectAsync().ConfigureAwait(false);
-            // _socket is set only after ConnectAsync returns. If ConnectAsync throws, control
-            // reaches the outer catch with _socket still null.
+            // _socket is set before ConnectAsync, so a later pass (an account change while this one
+            // still connects) or DisposeAsync tears it down, and a socket whose connect throws is
+            // still disposed there.
             _socket = socket;
+            await socket.ConnectAsync().ConfigureAwait(false);
             _logger.LogInformation("Realtime socket connected.");
         }
         catch (Exception ex)
