@@ -45,9 +45,10 @@ public sealed class WorldsGameLaunchService : IWorldsLaunchPreparation, IWorldsG
             return existing.Id;
 
         CraftClientManifest? manifest = null;
-        // A failed manifest fetch is treated as no manifest, falling back to a vanilla install.
+        // A failed manifest fetch is treated as no manifest, falling back to a vanilla install;
+        // the caller's cancellation is not a failure and propagates.
         try { manifest = await _cdn.GetManifestAsync(ct).ConfigureAwait(false); }
-        catch { }
+        catch when (!ct.IsCancellationRequested) { }
 
         // The pack is used only when its game version matches the authorized one exactly and it
         // has a download URL.
@@ -62,9 +63,10 @@ public sealed class WorldsGameLaunchService : IWorldsLaunchPreparation, IWorldsG
             loaderVersion = await ResolveLoaderVersionAsync(loader, targetVersion, ct).ConfigureAwait(false);
 
         SystemSpecs? specs = null;
-        // Specs are optional; the config planner receives null if probing fails.
+        // Specs are optional; the config planner receives null if probing fails (not when the
+        // caller cancels).
         try { specs = await _specs.GetAsync(ct).ConfigureAwait(false); }
-        catch { }
+        catch when (!ct.IsCancellationRequested) { }
         // These names double as reuse keys in IsReusableWorldsInstance, so renaming either breaks
         // reuse of existing installs.
         var name = useCraftClientPack ? "Craft Client" : "Worlds " + targetVersion;

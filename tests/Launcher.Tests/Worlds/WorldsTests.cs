@@ -1,8 +1,12 @@
 using System.Globalization;
 using System.Net;
+using Launcher.App.Services;
 using Launcher.App.ViewModels;
 using Launcher.Core.Accounts;
+using Launcher.Core.Config;
+using Launcher.Core.Instances;
 using Launcher.Core.Localization;
+using Launcher.Core.Minecraft;
 using Launcher.Core.Security;
 using Launcher.Core.Worlds;
 using Launcher.Tests.Backend;
@@ -59,6 +63,21 @@ public class WorldsTests
             """{"code":"state_conflict","message":"Access changed","requestId":"r1"}""", HttpStatusCode.Conflict);
         var error = await Assert.ThrowsAsync<WorldsApiException>(() => page.Coordinator.LaunchAsync("jwt", selection));
         Assert.Equal(("state_conflict", "r1"), (error.Code, error.RequestId));
+    }
+
+    [Fact]
+    public async Task Preparing_stops_without_an_instance_when_cancelled_while_the_manifest_is_fetched()
+    {
+        using var dir = new TempDir();
+        using var cts = new CancellationTokenSource();
+        var store = new InstanceStore(dir.Path);
+        var cdn = new FakeHttp(_ => { cts.Cancel(); return FakeHttp.Json("{}"); });
+        var service = new WorldsGameLaunchService(store, new CraftClientCdnClient(cdn.Client()), new LoaderService(cdn.Client()),
+            new SystemSpecsProvider(), new LauncherSettings(), null!);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => service.PrepareAsync(new("w1", "e2", "j1"), new("s1", "1.21.4"), cts.Token));
+        Assert.Empty(await store.ListAsync());
     }
 
     [Fact]
