@@ -173,11 +173,20 @@ public sealed class PresenceHeartbeatService : IDisposable, IOwnPresence
         _saidGoodbye = true; // stops any later beat
         try
         {
-            // The 3s cap keeps a slow or unreachable server from holding up shutdown.
+            // The 3s cap keeps a slow or unreachable server from holding up shutdown. The goodbye
+            // waits for an in-flight beat, so that beat can't land after it.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-            await _api
-                .PostPresenceStatusAsync(jwt, "offline", null, null, _sessionId, cts.Token)
-                .ConfigureAwait(false);
+            await _pushGate.WaitAsync(cts.Token).ConfigureAwait(false);
+            try
+            {
+                await _api
+                    .PostPresenceStatusAsync(jwt, "offline", null, null, _sessionId, cts.Token)
+                    .ConfigureAwait(false);
+            }
+            finally
+            {
+                _pushGate.Release();
+            }
         }
         catch
         {
