@@ -62,8 +62,12 @@ public sealed partial class MinecraftProfileViewModel : ObservableObject
     {
         _account = account;
         OnPropertyChanged(nameof(Username));
-        // Seeds the toggle from the stored account until RefreshAsync applies the live profile.
-        IsSlim = string.Equals(account.SkinVariant, "slim", StringComparison.OrdinalIgnoreCase);
+        // Seeds the toggle from the stored account until RefreshAsync applies the live profile. The
+        // previous profile's skin is forgotten and the write is suppressed, so neither this nor a
+        // flip before the refresh uploads that skin to this account.
+        _activeSkinUrl = null;
+        _actualIsSlim = string.Equals(account.SkinVariant, "slim", StringComparison.OrdinalIgnoreCase);
+        SetIsSlimSuppressed(_actualIsSlim);
         SkinStatus = null;
         NameCheckText = null;
         NewName = string.Empty;
@@ -429,6 +433,11 @@ public sealed partial class MinecraftProfileViewModel : ObservableObject
             }
             return;
         }
+        // The skin belongs to the account it was downloaded for; a newer account is left alone.
+        if (!ReferenceEquals(_account, account))
+        {
+            return;
+        }
 
         // Read from the pixels before uploading, so the success path can compare it with what was
         // asked for; null means the pixels don't settle it.
@@ -512,6 +521,7 @@ public sealed partial class MinecraftProfileViewModel : ObservableObject
             return;
         }
 
+        var account = _account;
         SkinBusy = true;
         byte[] bytes;
         try
@@ -524,6 +534,11 @@ public sealed partial class MinecraftProfileViewModel : ObservableObject
             // ApplySkinBytesAsync won't run to clear the busy flag, so it is cleared here.
             SkinStatus = _loc["McProfile.Skin.DownloadFailed"];
             SkinBusy = false;
+            return;
+        }
+        // The skin was asked for on this account's page, so it is not applied to a newer account.
+        if (!ReferenceEquals(_account, account))
+        {
             return;
         }
         await ApplySkinBytesAsync(bytes, name: null, sourceUrl: url);
