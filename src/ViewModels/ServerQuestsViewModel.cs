@@ -98,7 +98,8 @@ public sealed partial class ServerQuestsViewModel : ObservableObject
         // an account switch) is dropped when it finishes after a newer one.
         var epoch = ++_loadEpoch;
         var jwt = Jwt();
-        if (jwt is null) { ClearAll(); return; }
+        // Signed out, the spinner is cleared here: the bump above makes an older load skip it.
+        if (jwt is null) { IsLoading = false; ClearAll(); return; }
 
         IsLoading = true;
         try

@@ -3,6 +3,7 @@ using System.Net;
 using Launcher.App.Services;
 using Launcher.App.ViewModels;
 using Launcher.Core.Accounts;
+using Launcher.Core.Authentication;
 using Launcher.Core.Localization;
 using Launcher.Core.Minecraft;
 using Launcher.Tests.Backend;
@@ -127,6 +128,23 @@ public sealed class HubTests : IDisposable, IServerStatusService, ISmpQuickJoinS
 
         await walk.PlayCommand.ExecuteAsync(null);
         Assert.Equal(1, _joins);
+    }
+
+    [Fact]
+    public async Task Signing_out_while_quests_load_clears_the_spinner()
+    {
+        // The sign-out lands while the progress request is out.
+        var http = new FakeHttp(r =>
+        {
+            var defs = r.RequestUri!.AbsolutePath == "/api/quests";
+            if (!defs) _accounts.Remove("a1");
+            return FakeHttp.Json(defs ? Defs : Progress);
+        });
+        var quests = new ServerQuestsViewModel(_accounts, new PellaTiaApiClient(http.Client(), "https://backend.test"), _tokens, this);
+
+        await quests.RefreshAsync();
+
+        Assert.Equal((false, 0), (quests.IsLoading, quests.Dailies.Count));
     }
 
     [Fact]
