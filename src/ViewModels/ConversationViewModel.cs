@@ -151,7 +151,9 @@ public sealed partial class ConversationViewModel : ObservableObject
             }
 
             _otherAccountId = participant.AccountId;
-            _inbox.SetOpenConversation(_otherAccountId);
+            // Registered only while on screen; navigating back registers it.
+            if (_isOnScreen)
+                _inbox.SetOpenConversation(_otherAccountId);
             // CanSend reads _otherAccountId, which raises no change notification, so the command
             // is refreshed by hand.
             SendCommand.NotifyCanExecuteChanged();
@@ -173,7 +175,9 @@ public sealed partial class ConversationViewModel : ObservableObject
                 _oldestSentAt = messages.Min(m => m.SentAt);
 
             IsEmpty = Messages.Count == 0;
-            await _inbox.MarkReadAsync(_otherAccountId);
+            // An off-screen thread is not read.
+            if (_isOnScreen)
+                await _inbox.MarkReadAsync(_otherAccountId);
         }
         catch
         {
@@ -240,11 +244,14 @@ public sealed partial class ConversationViewModel : ObservableObject
         IsSending = true;
         ErrorText = null;
         HasError = false;
+        int generation = _loadGeneration;
         try
         {
             // No optimistic item: the sent message is appended once, and
             // the list de-duplicates by id if the socket echo races it.
             DmMessage sent = await _api.SendDmAsync(jwt, _otherAccountId, content);
+            // A thread opened meanwhile keeps its own messages and input.
+            if (generation != _loadGeneration) return;
             AppendIfNew(sent);
             // Input is cleared only on success, so the text survives a failed send for a retry.
             Input = "";

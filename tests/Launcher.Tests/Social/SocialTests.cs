@@ -95,6 +95,33 @@ public sealed class SocialTests : IDisposable
     }
 
     [Fact]
+    public async Task Leaving_a_thread_while_it_loads_neither_opens_it_nor_marks_it_read()
+    {
+        var nav = new NavigationService(new ServiceCollection().AddSingleton(new HomeViewModel(null!, null!)).BuildServiceProvider());
+        var http = new FakeHttp(r =>
+        {
+            // The user navigates away while the participant is being resolved.
+            var path = r.RequestUri!.AbsolutePath;
+            if (path == "/api/dm/participants/abcd") nav.NavigateTo<HomeViewModel>();
+            return FakeHttp.Json(path switch
+            {
+                "/api/dm/threads" => """{"threads":[{"otherAccountId":"p1","otherUsername":"Alex","unreadCount":2}]}""",
+                "/api/dm/participants/abcd" => """{"accountId":"p1"}""",
+                _ => """{"messages":[],"hasMore":false}""",
+            });
+        });
+        var api = new PellaTiaApiClient(http.Client(), "https://backend.test");
+        var inbox = new DmInboxService(_accounts, _tokens, api, _socket);
+        await inbox.RefreshAsync();
+        var vm = new ConversationViewModel(inbox, api, _accounts, _tokens, _loc, nav);
+
+        vm.Load("AB-CD", "Alex");
+        await WaitFor(() => !vm.IsLoading);
+
+        Assert.Equal((false, 2), (http.Requests.Any(r => r.Request.Method == HttpMethod.Post), inbox.UnreadFor("Alex")));
+    }
+
+    [Fact]
     public async Task Party_invite_accept_and_leave_through_the_service()
     {
         var party = new PartyService(_accounts, _tokens, _backend.Client(), _socket, _game);
