@@ -97,8 +97,8 @@ public sealed partial class MicrosoftLoginViewModel : ObservableObject
         IsBusy = true;
         Account? account = null;
         // Only a cancel from this view's own token counts as user cancellation; any other
-        // OperationCanceledException reaches the generic handler and shows retry. The account
-        // stays null on every failure or cancel, so Succeeded fires only after a full sign-in.
+        // OperationCanceledException reaches the generic handler and shows retry. Succeeded fires
+        // only after a full sign-in, one that reached Done.
         try
         {
             // 1) Try the Windows broker first.
@@ -183,8 +183,9 @@ public sealed partial class MicrosoftLoginViewModel : ObservableObject
             IsBusy = false;
         }
 
-        // Notify success after `finally` so handlers observe IsBusy == false.
-        if (account is not null)
+        // Notify success after `finally` so handlers observe IsBusy == false. Only a run that
+        // reached Done succeeds: a failure or cancel after the account was made raises nothing.
+        if (account is not null && Phase == MicrosoftLoginPhase.Done)
         {
             Succeeded?.Invoke(this, account);
         }

@@ -106,6 +106,20 @@ public class SignInTests : IDisposable
     }
 
     [Fact]
+    public async Task A_claim_that_throws_fails_the_sign_in_without_Succeeded()
+    {
+        _backend.On("POST /api/auth/microsoft", "{");
+        var vm = new MicrosoftLoginViewModel(_auth, new FailingBroker(), Loc,
+            new PellaTiaSessionService(_backend.Client(), _accounts, _tokens), copyToClipboard: _ => { });
+        Account? signedIn = null;
+        vm.Succeeded += (_, account) => signedIn = account;
+
+        await vm.StartCommand.ExecuteAsync(null);
+
+        Assert.Equal((MicrosoftLoginPhase.Failed, null), (vm.Phase, signedIn));
+    }
+
+    [Fact]
     public async Task An_xsts_refusal_gives_its_reason_and_the_limit_refuses_a_21st_account()
     {
         var xsts = _answers["/xsts/authorize"];
