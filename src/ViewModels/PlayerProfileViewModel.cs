@@ -108,6 +108,8 @@ public sealed partial class PlayerProfileViewModel : ObservableObject
         if (cctoken is null)
         {
             LoadError = _loc["PlayerProfile.LoadFailed"];
+            // An earlier load still fetching no longer owns IsLoading, so it is cleared here.
+            IsLoading = false;
             return;
         }
 
