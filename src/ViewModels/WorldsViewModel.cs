@@ -84,7 +84,7 @@ public sealed partial class WorldsViewModel : ObservableObject
         Worlds.Clear(); Identities.Clear(); Endpoints.Clear(); SelectedWorld = null;
         ErrorText = "";
         var bearer = Bearer(account);
-        if (account is null || bearer is null) { StatusText = _loc["Worlds.SignInRequired"]; return; }
+        if (account is null || bearer is null) { IsBusy = false; StatusText = _loc["Worlds.SignInRequired"]; return; }
         IsBusy = true; StatusText = _loc["Worlds.Loading"];
         try
         {
@@ -133,6 +133,7 @@ public sealed partial class WorldsViewModel : ObservableObject
             // flight.
             if (!_session.IsCurrent(generation) || SelectedWorld?.World.WorldId != worldId) return;
             _status = status;
+            Endpoints.Clear();
             foreach (var (endpoint, index) in status.Endpoints.Select((endpoint, index) => (endpoint, index)))
                 Endpoints.Add(new WorldsEndpointOption(endpoint, string.Format(_loc["Worlds.EndpointOption"], index + 1)));
             // Only an access entry that is ready and carries a grant decides the preferred
@@ -213,12 +214,14 @@ public sealed partial class WorldsViewModel : ObservableObject
     [RelayCommand]
     private async Task AcceptInvitationAsync()
     {
-        var operation = ++_uiOperation;
         var generation = _session.Capture();
         var account = _accounts.GetDefault();
         var bearer = Bearer(account);
         var token = InvitationToken(Invitation);
         if (bearer is null || token is null) return;
+        // Taken only once the invitation is going to be sent, so an empty one leaves a running
+        // operation the owner of the busy flag.
+        var operation = ++_uiOperation;
         IsBusy = true; ErrorText = "";
         try
         {

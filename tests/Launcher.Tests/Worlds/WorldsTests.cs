@@ -93,6 +93,18 @@ public class WorldsTests
         Assert.Equal(page.Loc["Worlds.Identity.Verified"], page.Vm.StatusText);
     }
 
+    [Fact]
+    public async Task Verifying_with_a_world_selected_reloads_its_endpoints_once()
+    {
+        using var page = new WorldsPage();
+        await page.Vm.LoadAsync();
+        await Until(() => page.Vm.CanPlay);
+
+        await page.Vm.VerifyIdentityCommand.ExecuteAsync(null);
+
+        Assert.Equal(["Server 1", "Server 2"], page.Vm.Endpoints.Select(e => e.Label));
+    }
+
     private static async Task Until(Func<bool> done)
     {
         for (var i = 0; i < 300 && !done(); i++)
