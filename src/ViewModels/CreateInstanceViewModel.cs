@@ -161,6 +161,8 @@ public sealed partial class CreateInstanceViewModel : ObservableObject
         }
         catch
         {
+            if (!cts.Token.IsCancellationRequested)
+                ErrorText = _loc["Wizard.Error"];
         }
     }
 

@@ -276,9 +276,11 @@ public sealed partial class InstanceCardViewModel : ObservableObject, IDisposabl
             // its required version again (just downloaded, above).
             await _instances.UpdateAsync(Model.Id, new InstanceUpdate { ClearJavaPath = true });
         }
-        catch
+        catch (Exception ex)
         {
             IsBusy = false;
+            IsJavaMissing = true;
+            StatusText = ex.Message;
             return;
         }
 
