@@ -25,6 +25,7 @@ public sealed partial class ShopViewModel : ObservableObject
     private readonly ITokenStore _tokens;
     private readonly IPellaTiaApiClient _api;
     private readonly ILocalizationService _loc;
+    private int _wardrobeLoad;
 
     /// <summary>Transient Shop errors shown inline.</summary>
     [ObservableProperty] private string? _statusText;
@@ -73,6 +74,7 @@ public sealed partial class ShopViewModel : ObservableObject
 
     [RelayCommand] private async Task LoadWardrobeAsync()
     {
+        var load = ++_wardrobeLoad;
         IsWardrobeLoading = true;
         try
         {
@@ -85,12 +87,14 @@ public sealed partial class ShopViewModel : ObservableObject
             // Ids are matched case-insensitively, so "Cape_A" and "cape_a" count as equal.
             var equippedSet = new HashSet<string>(equipped ?? [], StringComparer.OrdinalIgnoreCase);
             // Rows are replaced only after both awaits, so a failed fetch leaves the previous rows
-            // in place. The finally still clears the loading flag.
+            // in place, and a load overtaken by a newer one (an account change) leaves them to it.
+            // Only the newest load's finally clears the loading flag.
+            if (load != _wardrobeLoad) return;
             WardrobeItems.Clear();
             foreach (var item in catalog)
                 WardrobeItems.Add(new WardrobeItemViewModel(item, equippedSet.Contains(item.CosmeticId)));
         }
-        finally { IsWardrobeLoading = false; }
+        finally { if (load == _wardrobeLoad) IsWardrobeLoading = false; }
     }
 
     [ObservableProperty] private bool _isWardrobeLoading;
