@@ -859,9 +859,11 @@ public sealed partial class AccountProfileViewModel : ObservableObject
                     info = null;
                 }
             }
-            // This message is written even when the page now shows another account, since the
-            // account check only guards the busy flag below.
-            MigrationStatusText = _loc["Profile.Migration.StillRunning"];
+            // Written only while the page still shows the polled account.
+            if (_account == account)
+            {
+                MigrationStatusText = _loc["Profile.Migration.StillRunning"];
+            }
         }
         finally
         {
