@@ -53,10 +53,10 @@ public sealed class CrashReportService
     /// </summary>
     public async Task OfferIfCrashedAsync(CancellationToken ct = default)
     {
-        bool headless;
-        try { headless = File.Exists(_crashMarkerPath); }
+        bool crashed;
+        try { crashed = File.Exists(_crashMarkerPath); }
         catch { return; }
-        if (!headless) return;
+        if (!crashed) return;
 
         // Every exit past the marker check reaches the finally block, so a missing, empty,
         // unreadable or declined log is still deleted and never offered twice.
