@@ -70,7 +70,7 @@ public sealed class WindowsJavaLocator : IJavaLocator
     private static IEnumerable<string> EnumerateCandidates()
     {
         // 1) Our own managed-Java home and any JDK laid out under LauncherPaths.JavaDir.
-        foreach (var pair in JdkHomesUnder(LauncherPaths.JavaDir)) yield return pair;
+        foreach (var path in JdkHomesUnder(LauncherPaths.JavaDir)) yield return path;
 
         // 2) JAVA_HOME.
         var javaHome = Environment.GetEnvironmentVariable("JAVA_HOME");
@@ -188,8 +188,8 @@ public sealed class WindowsJavaLocator : IJavaLocator
             Path.Combine(userProfile, ".jdks"), // IntelliJ-style JDK provisioning
         ];
         foreach (var root in roots)
-            foreach (var pair in JavaExesUnder(root, maxDepth: 5))
-                yield return pair;
+            foreach (var path in JavaExesUnder(root, maxDepth: 5))
+                yield return path;
     }
 
     /// <summary>
