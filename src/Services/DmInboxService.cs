@@ -189,7 +189,7 @@ public sealed class DmInboxService
     public async Task MarkReadAsync(string otherAccountId, CancellationToken ct = default)
     {
         // Clear the local badge first, then tell the server.
-        SetOpenConversationUnreadCleared(otherAccountId);
+        ClearLocalUnread(otherAccountId);
         // The local badge clears even when disconnected.
         var session = Session();
         if (session == null) return;
@@ -201,7 +201,7 @@ public sealed class DmInboxService
         }
     }
 
-    private void SetOpenConversationUnreadCleared(string otherAccountId)
+    private void ClearLocalUnread(string otherAccountId)
     {
         var changed = false;
         lock (_gate)
