@@ -342,9 +342,9 @@ public sealed class DiscordPresenceService : IDisposable
 
         var live = session.Live; // nullable
 
-        var large = new Assets { LargeImageKey = LargeImageKey };
+        var assets = new Assets { LargeImageKey = LargeImageKey };
         // The mod count is shown only when it is positive; zero or null leaves just the site text.
-        large.LargeImageText = Clamp(
+        assets.LargeImageText = Clamp(
             session.ModCount is int m and > 0 ? $"{m} mods • {LargeImageText}" : LargeImageText, 128);
 
         // Loader overlay on the small image, keyed by the lowercase loader name.
@@ -353,9 +353,9 @@ public sealed class DiscordPresenceService : IDisposable
         {
             // The small image key is the lowercase loader name, so Discord needs an asset under
             // that exact key.
-            large.SmallImageKey = loader.ToLowerInvariant();
+            assets.SmallImageKey = loader.ToLowerInvariant();
             string loaderLabel = Capitalize(loader);
-            large.SmallImageText = Clamp(
+            assets.SmallImageText = Clamp(
                 instance.LoaderVersion is { Length: > 0 }
                     ? $"{loaderLabel} {instance.LoaderVersion}"
                     : loaderLabel,
@@ -408,7 +408,7 @@ public sealed class DiscordPresenceService : IDisposable
             State = state is null ? null : Clamp(state, 128),
             Party = party,
             Timestamps = new Timestamps(session.StartedUtc), // elapsed since the game started
-            Assets = large,
+            Assets = assets,
         };
         presence.Buttons = new[] { new Button { Label = DownloadLabel, Url = DownloadUrl } };
         return presence;
