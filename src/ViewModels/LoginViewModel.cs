@@ -80,18 +80,18 @@ public sealed partial class LoginViewModel : ObservableObject
         if (item is null) return;
 
         var account = _accounts.GetAll().FirstOrDefault(a => a.Id == item.Id);
-        // The Wam confirmation text is used only for Real accounts signed in through Microsoft; an
+        // The Wam confirmation text is used only for Microsoft accounts signed in through WAM; an
         // id not found in the store falls back to the generic text.
-        var confirmKey = account is { AccountType: AccountType.Real, AuthProvider: AuthProvider.Microsoft }
+        var confirmKey = account is { AccountType: AccountType.Microsoft, AuthProvider: AuthProvider.Wam }
             ? "Login.Accounts.RemoveConfirm.Wam"
             : "Login.Accounts.RemoveConfirm";
 
         if (!_dialogs.Confirm(_loc[confirmKey], _loc["Login.Title"])) return;
 
-        // Only Real accounts are signed out before removal; the sign-out is awaited, so the
+        // Only Microsoft accounts are signed out before removal; the sign-out is awaited, so the
         // account stays in the store until it completes, and if it throws, the account is not
         // removed.
-        if (account is { AccountType: AccountType.Real })
+        if (account is { AccountType: AccountType.Microsoft })
             await _microsoftAuth.SignOutAsync(account);
 
         _accounts.Remove(item.Id);
@@ -105,13 +105,13 @@ public sealed partial class LoginViewModel : ObservableObject
         var all = _accounts.GetAll();
         foreach (var account in all)
         {
-            // An account of type PellaTia is flagged when another Real account carries the same
+            // An account of type PellaTia is flagged when another Microsoft account carries the same
             // non-empty PellaTiaAccountId; accounts with an empty or null id are never flagged.
             var isShadowedByLink = account.AccountType == AccountType.PellaTia
                 && !string.IsNullOrEmpty(account.PellaTiaAccountId)
                 && all.Any(o =>
                     o.Id != account.Id
-                    && o.AccountType == AccountType.Real
+                    && o.AccountType == AccountType.Microsoft
                     && o.PellaTiaAccountId == account.PellaTiaAccountId);
 
             Accounts.Add(new AccountListItemViewModel(account, _loc, _skins, isShadowedByLink));
