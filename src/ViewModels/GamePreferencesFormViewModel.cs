@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Launcher.Core.Config;
