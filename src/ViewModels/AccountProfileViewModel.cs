@@ -856,7 +856,6 @@ public sealed partial class AccountProfileViewModel : ObservableObject
                     {
                         return;
                     }
-                    info = null;
                 }
             }
             // Written only while the page still shows the polled account.
