@@ -12,7 +12,7 @@ using Launcher.Core.Security;
 public sealed record LeaderboardRowViewModel(int Rank, string Name, string ValueText, bool IsYou);
 
 /// <summary>Overview "Server Leaderboard" panel: metric tabs + a Top 10 plus,
-/// when the player is outside it, their own row pinned beneath (spec §7).</summary>
+/// when the player is outside it, their own row pinned beneath.</summary>
 public sealed partial class ServerLeaderboardViewModel : ObservableObject
 {
     private readonly IAccountStore _accounts;
@@ -103,7 +103,7 @@ public sealed partial class ServerLeaderboardViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Reloads the leaderboard. Already-logged-in check only (spec §7c) —
+    /// Reloads the leaderboard. Already-logged-in check only —
     /// no CC player-record lookup: not logged in → cleared empty state.
     /// </summary>
     public async Task RefreshAsync()

@@ -8,7 +8,7 @@ using Launcher.Core.Localization;
 /// <summary>One news post row; WhenText is preformated ("Today/Yesterday/5 days ago").</summary>
 public sealed record NewsRowViewModel(string WhenText, string Title, string Body);
 
-/// <summary>Overview "Server News" panel: a pinned event strip + the latest posts (spec §8).</summary>
+/// <summary>Overview "Server News" panel: a pinned event strip + the latest posts.</summary>
 public sealed partial class ServerNewsViewModel : ObservableObject
 {
     private readonly IPellaTiaApiClient _api;

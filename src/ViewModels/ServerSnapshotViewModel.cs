@@ -13,7 +13,7 @@ using Launcher.Core.Minecraft;
 
 namespace Launcher.App.ViewModels;
 
-/// <summary>One card in the online-roster head row (Feature 60).</summary>
+/// <summary>One card in the online-roster head row.</summary>
 /// <param name="Username">The player's name.</param>
 /// <param name="IsFriend">Whether the player is one of the user's friends.</param>
 public sealed record RosterEntry(string Username, bool IsFriend);
@@ -67,7 +67,7 @@ public sealed partial class ServerSnapshotViewModel : ObservableObject
     [ObservableProperty] private string _tpsText = string.Empty;
     [ObservableProperty] private string _tpsHealth = "good";
     [ObservableProperty] private bool _hasRoster;
-    /// <summary>Online roster split (Feature 64) — friends first.</summary>
+    /// <summary>Online roster split — friends first.</summary>
     public ObservableCollection<RosterEntry> OnlineFriends { get; } = new();
     public ObservableCollection<RosterEntry> OnlineOthers { get; } = new();
     [ObservableProperty] private bool _hasFriendsOnline;
@@ -76,7 +76,7 @@ public sealed partial class ServerSnapshotViewModel : ObservableObject
     /// roster is available — drives the sample fallback line.</summary>
     public bool ShowSample => HasActivity && !HasRoster;
 
-    /// <summary>Head row (Feature 60) — up to <c>MaxHeads</c> heads, friends
+    /// <summary>Head row — up to <c>MaxHeads</c> heads, friends
     /// first. Each head is filled asynchronously by
     /// <see cref="RosterHeadViewModel.LoadHeadAsync"/>.</summary>
     private const int MaxHeads = 6;
@@ -125,7 +125,7 @@ public sealed partial class ServerSnapshotViewModel : ObservableObject
         Checking = false;
     }
 
-    /// <summary>Fold in the live status bot's player count and TPS (Feature 63).
+    /// <summary>Fold in the live status bot's player count and TPS.
     /// These outrank the ping's figures.</summary>
     public void ApplyLiveStatus(ServerLiveStatus? live)
     {
@@ -155,8 +155,7 @@ public sealed partial class ServerSnapshotViewModel : ObservableObject
 
     /// <summary>
     /// Fold the server's tab-list into the card — every currently-connected
-    /// player, sorted by name. Friends are listed separately and first
-    /// (Feature 64).
+    /// player, sorted by name. Friends are listed separately and first.
     /// </summary>
     public void ApplyRoster(
         IReadOnlyList<ServerRosterPlayer> players,

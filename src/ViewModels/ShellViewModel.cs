@@ -113,7 +113,7 @@ public sealed partial class ShellViewModel : ObservableObject
         _loc.CultureChanged += (_, _) =>
         {
             OnPropertyChanged(nameof(AccountButtonText));
-            // 0.1.6 / E2: keep the reauth banner copy live across the picker menu.
+            // Keep the reauth banner copy live across the picker menu.
             OnPropertyChanged(nameof(ReauthPrompt));
         };
         // A change to the default account affects the button text, the join address and the
@@ -196,7 +196,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // themselves, so every rebuild re-raises them.
         OnPropertyChanged(nameof(HasAccounts));
         OnPropertyChanged(nameof(ActiveAccount));
-        // E2: when the default account flipped between stale-Microsoft and PellaTia,
+        // When the default account flipped between stale-Microsoft and PellaTia,
         // re-evaluate the reason-banner so it appears or disappears on the next paint.
         OnPropertyChanged(nameof(NeedsReauth));
         OnPropertyChanged(nameof(ReauthPrompt));
