@@ -171,7 +171,7 @@ public sealed partial class MicrosoftLoginViewModel : ObservableObject
         }
         catch (AccountLimitReachedException)
         {
-            Fail(string.Format(_loc["Login.Error.AccountLimit"], 20), retryable: false);
+            Fail(string.Format(_loc["Login.Error.AccountLimit"], AccountStore.MaxAccounts), retryable: false);
         }
         catch (Exception ex)
         {
