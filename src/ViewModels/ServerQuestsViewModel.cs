@@ -85,10 +85,10 @@ public sealed partial class ServerQuestsViewModel : ObservableObject
 
     private string? Jwt()
     {
-        var token = _accounts.GetDefault();
+        var account = _accounts.GetDefault();
         // This returns null when there is no default account or its account id is empty. Callers
         // treat that as signed out.
-        return token?.PellaTiaAccountId is { Length: > 0 } id
+        return account?.PellaTiaAccountId is { Length: > 0 } id
             ? _tokens.GetPellaTiaToken(id) : null;
     }
 
