@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Launcher.App.Controls;
