@@ -12,7 +12,7 @@ using Launcher.Core.Authentication;
 namespace Launcher.App.Views;
 
 /// <summary>
-/// The One Ambient Scene (PRODUCT.md Visual direction) — the home surface's circadian world:
+/// The One Ambient Scene — the home surface's circadian world:
 /// sky, aurora, stars, skyline, lit windows and distance rungs are one composition, and every
 /// one of them follows the physical clock so the user's day is always what this surface says
 /// it is. The hour palette is a pure function (AmbientScene.PaletteAt); this controller is the
@@ -252,8 +252,8 @@ internal sealed class AmbientSceneController
         RebuildLights();
     }
 
-    /// <summary>Body + pitched roof polygons for one skyline house — still read as a house
-    /// (spec), roof a quantised wedge above the body top.</summary>
+    /// <summary>Body + pitched roof polygons for one skyline house — still read as a house,
+    /// roof a quantised wedge above the body top.</summary>
     private static IEnumerable<Rect> RoofedHouse(Rect body)
     {
         // The body is followed by three 4-high roof steps, each 4 narrower on both sides. For
