@@ -15,8 +15,7 @@ public sealed class WindowsAnthropicKeyStore : IAnthropicKeyStore
     public string? GetKey()
     {
         // Returns null when no credential exists under Target.
-        var credential = CredentialManager.ReadCredential(Target);
-        return credential?.Password;
+        return CredentialManager.ReadCredential(Target)?.Password;
     }
 
     /// <summary>
