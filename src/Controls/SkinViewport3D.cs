@@ -274,10 +274,9 @@ public sealed class SkinViewport3D : Grid
             AnchorUvBounds(capeMesh);
 
             var capeGeomModel = new GeometryModel3D(capeMesh, MakeMaterial(cape));
-            var tip = new RotateTransform3D(
+            capeGeomModel.Transform = new RotateTransform3D(
                 new AxisAngleRotation3D(new Vector3D(1, 0, 0), 10),
                 new Point3D(0, 24, -2.30));
-            capeGeomModel.Transform = tip;
             _modelGroup.Children.Add(capeGeomModel);
         }
     }
