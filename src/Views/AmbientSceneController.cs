@@ -159,13 +159,13 @@ internal sealed class AmbientSceneController
         Animate(_window.SkyTopStop, p.SkyTop, animate);
         Animate(_window.SkyBottomStop, p.SkyBottom, animate);
         ApplyHorizon(animate ? PaletteFade : null);
-        AnimateO(_window.StarLayer, p.Stars, animate);
-        AnimateO(_window.AuroraBand, p.Aurora, animate);
-        AnimateO(_window.CloudLayer, p.Clouds, animate);
+        AnimateOpacity(_window.StarLayer, p.Stars, animate);
+        AnimateOpacity(_window.AuroraBand, p.Aurora, animate);
+        AnimateOpacity(_window.CloudLayer, p.Clouds, animate);
         // Lit windows get brighter as stars come out, with opacity going from 0.4 to 1. For
         // example, stars at 0.5 give 0.4 + 0.6 × 0.6 = 0.76, and any star value from about 0.834
         // up gives 1.
-        AnimateO(_window.LitWindowLayer, 0.4 + 0.6 * Math.Clamp(p.Stars * 1.2, 0, 1), animate);
+        AnimateOpacity(_window.LitWindowLayer, 0.4 + 0.6 * Math.Clamp(p.Stars * 1.2, 0, 1), animate);
         // Aurora values at or below 0.005 count as invisible, so the drift is stopped rather than
         // running for nothing.
         SetAuroraDrift(p.Aurora > 0.005);
@@ -180,11 +180,11 @@ internal sealed class AmbientSceneController
         Animate(_window.SkyTopStop, p.SkyTop, false);
         Animate(_window.SkyBottomStop, p.SkyBottom, false);
         Animate(_window.HorizonStop, p.Horizon, false);
-        AnimateO(_window.HorizonGlow, p.HorizonOpacity, false);
-        AnimateO(_window.StarLayer, 0, false);
-        AnimateO(_window.AuroraBand, 0, false);
-        AnimateO(_window.CloudLayer, 0, false);
-        AnimateO(_window.LitWindowLayer, 0, false);
+        AnimateOpacity(_window.HorizonGlow, p.HorizonOpacity, false);
+        AnimateOpacity(_window.StarLayer, 0, false);
+        AnimateOpacity(_window.AuroraBand, 0, false);
+        AnimateOpacity(_window.CloudLayer, 0, false);
+        AnimateOpacity(_window.LitWindowLayer, 0, false);
         // Lit window rectangles are removed as well as hidden.
         _window.LitWindowLayer.Children.Clear();
         SetAuroraDrift(false);
@@ -214,7 +214,7 @@ internal sealed class AmbientSceneController
         // A null fade means snap. PaletteFade is passed only to fill the parameter and has no
         // effect when animate is false.
         Animate(_window.HorizonStop, color, fade != null, fade ?? PaletteFade);
-        AnimateO(_window.HorizonGlow, opacity, fade != null, fade ?? PaletteFade);
+        AnimateOpacity(_window.HorizonGlow, opacity, fade != null, fade ?? PaletteFade);
     }
 
     private async Task RefreshServerAsync()
@@ -476,7 +476,7 @@ internal sealed class AmbientSceneController
         stop.BeginAnimation(GradientStop.ColorProperty, a);
     }
 
-    private static void AnimateO(UIElement element, double to, bool animate, Duration? duration = null)
+    private static void AnimateOpacity(UIElement element, double to, bool animate, Duration? duration = null)
     {
         if (!animate)
         {
